@@ -53,7 +53,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                     {
                         // Events placed by publish date match on PublishedDate, not on their
                         // occurrence dates.
-                        lstEventsByDate = GetCalendarArticles().Where(x => x.PublishedDate.Date == e.Day.Date && x.EventArticle).ToList();
+                        lstEventsByDate = GetCalendarArticles().Where(x => x.PublishDate.Date == e.Day.Date && x.EventArticle).ToList();
 
                         if (lstEventsByDate.Count > 0)
                         {
@@ -97,7 +97,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                     {
                         // Plain articles always match on their publish date. Event articles are
                         // excluded here because the two event rules above cover them.
-                        lstArticles = GetCalendarArticles().Where(x => !x.EventArticle && x.PublishedDate.Date == e.Day.Date).ToList();
+                        lstArticles = GetCalendarArticles().Where(x => !x.EventArticle && x.PublishDate.Date == e.Day.Date).ToList();
                         if (lstArticles.Count > 0)
                         {
                             lstCalendarArticles.AddRange(lstArticles);
@@ -141,7 +141,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                     if (GetCalendarSettings().ShowEventsBypublishDate)
                     {
-                        lstEventsByDate = GetCalendarArticles().Where(x => x.PublishedDate.Date == e.Day.Date && x.EventArticle).ToList();
+                        lstEventsByDate = GetCalendarArticles().Where(x => x.PublishDate.Date == e.Day.Date && x.EventArticle).ToList();
 
                         if (lstEventsByDate.Count > 0)
                         {
@@ -167,7 +167,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                     if (GetCalendarSettings().ShowArticlesInCalendar)
                     {
-                        lstArticles = GetCalendarArticles().Where(x => !x.EventArticle && x.PublishedDate.Date == e.Day.Date).ToList();
+                        lstArticles = GetCalendarArticles().Where(x => !x.EventArticle && x.PublishDate.Date == e.Day.Date).ToList();
                         if (lstArticles.Count > 0)
                         {
                             articleList.AddRange(lstArticles);
@@ -200,7 +200,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         // DayCellHasArticles marker limited to items actually visible in the cell.
                         if (GetCalendarSettings().ShowEventsBypublishDate)
                         {
-                            lstArticleCategories = sortedArticles.Where(x => x.EventArticle && x.PublishedDate.Date == e.Day.Date).ToList();
+                            lstArticleCategories = sortedArticles.Where(x => x.EventArticle && x.PublishDate.Date == e.Day.Date).ToList();
 
                             if (lstArticleCategories.Count > 0)
                             {
@@ -239,7 +239,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         }
                         if (GetCalendarSettings().ShowArticlesInCalendar)
                         {
-                            lstArticleCategories = sortedArticles.Where(x => !x.EventArticle && x.PublishedDate.Date == e.Day.Date).ToList();
+                            lstArticleCategories = sortedArticles.Where(x => !x.EventArticle && x.PublishDate.Date == e.Day.Date).ToList();
 
                             if (lstArticleCategories.Count > 0)
                             {

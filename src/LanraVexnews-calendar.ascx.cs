@@ -11,18 +11,12 @@ using DotNetNuke.Entities.Modules.Actions;
 using DotNetNuke.Services.Localization;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Services.Exceptions;
-using DotNetNuke.Entities.Users.Social;
 using DotNetNuke.Common;
 using DotNetNuke.Common.Utilities;
-using DotNetNuke.Common.Lists;
-using DotNetNuke.Entities.Urls;
 using DotNetNuke.Framework;
-using DotNetNuke.Entities.Host;
 using System.Globalization;
 using EvriRen.Modules.LanraVexNews;
-using EvriRen.Modules.LanraVexNews.Cache;
 using EvriRen.Modules.LanraVexNews.NewsDataController;
-using EvriRen.Modules.LanraVexNews.Library.Ajax;
 
 namespace EvriRen.Modules.LanraVexNews.Calendar {
     public partial class ViewLanraVexNewsCalendar : NewsBase, DotNetNuke.Entities.Modules.IActionable {

@@ -28,6 +28,8 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             }
         }
 
+        private Func<MethodInfo, bool> methodFilter;
+
         protected void UpdatePanel_Unload(object sender, EventArgs e)
         {
             // Runs only when the module is not editable.
@@ -209,7 +211,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             string articleUrl;
             // Passes the recurring ID so the link points at this occurrence; categories are passed
             // only when advanced icons are shown.
-            articleUrl = pOYhIYIOH(article.UserID.ToString(), editMode, article.ArticleID.ToString(), article.RecurringID.ToString(), article.TitleLink, article.LinkTabId, article.LinkModuleId, article.DetailType, article.DetailTypeData, GetIsAdvancedIconsShown() ? article.Categories : null);
+            articleUrl = GetArticleUrl(article.UserID.ToString(), editMode, article.ArticleID.ToString(), article.RecurringID.ToString(), article.TitleLink, article.LinkTabId, article.LinkModuleId, article.DetailType, article.DetailTypeData, GetIsAdvancedIconsShown() ? article.Categories : null);
             // Either an empty URL or the reserved placeholder value means the title is rendered
             // without a link.
             if (string.IsNullOrEmpty(articleUrl) || articleUrl == ResourceStrings.StringTable.RcnvSLdFvT(2294))
@@ -234,7 +236,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             }
             string articleUrl;
             // Non-recurring articles pass null for the recurring ID.
-            articleUrl = pOYhIYIOH(article.UserID.ToString(), editMode, article.ArticleID.ToString(), null, article.TitleLink, article.LinkTabId, article.LinkModuleId, article.DetailType, article.DetailTypeData, GetIsAdvancedIconsShown() ? article.Categories : null);
+            articleUrl = GetArticleUrl(article.UserID.ToString(), editMode, article.ArticleID.ToString(), null, article.TitleLink, article.LinkTabId, article.LinkModuleId, article.DetailType, article.DetailTypeData, GetIsAdvancedIconsShown() ? article.Categories : null);
             if (string.IsNullOrEmpty(articleUrl) || articleUrl == ResourceStrings.StringTable.RcnvSLdFvT(2294))
             {
                 return ResourceStrings.StringTable.RcnvSLdFvT(19768) + categoryCssClass + ResourceStrings.StringTable.RcnvSLdFvT(5590) + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + ResourceStrings.StringTable.RcnvSLdFvT(2540);

@@ -7,10 +7,7 @@ using DotNetNuke.Common.Utilities;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Modules.Actions;
 using DotNetNuke.Entities.Portals;
-using DotNetNuke.Entities.Profile;
-using DotNetNuke.Instrumentation;
 using DotNetNuke.Services.Localization;
-using DotNetNuke.Framework.JavaScriptLibraries;
 using EvriRen.Modules.LanraVexNews.Library.Core;
 using EvriRen.Modules.LanraVexNews.NewsDataController;
 using System.Xml.Linq;
@@ -35,7 +32,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                 string itemTokenName = tokenDef.GetLabel();
                 if (itemTokenName == Lookup(244))
                 {
-                    s = s.Replace(Lookup(394), GetYearLink(archMonth.Year, displayedDayCount, dayOffset));
+                    s = s.Replace(Lookup(394), BuildCalendarArticleUrl(archMonth.Year, displayedDayCount, dayOffset));
                 }
                 else if (itemTokenName == Lookup(264))
                 {
@@ -160,7 +157,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                 {
                     // A cache hit supplies CalendarDays directly and skips the article query; a
                     // miss queries articles without storing the result here.
-                    object cachedData = DataCache.GetCache(GetCalendarCacheKey());
+                    object cachedData = DataCache.GetCache(BuildArchiveCacheKey());
                     if (cachedData == null)
                     {
                         SetShowUpcomingEvents(true);

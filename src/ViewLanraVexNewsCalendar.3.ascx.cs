@@ -54,7 +54,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                     // The news controller is created after the settings and user are known,
                     // because every data call below goes through it.
-                    SetNewsController(new NewsDataController(PortalSettings, UserInfo, GetIsSelectionChanged()));
+                    SetNewsController(new Library.Core.NewsDataController(PortalSettings, UserInfo, GetIsSelectionChanged()));
 
                     // The page title is set only when the request culture differs from the portal
                     // default and the portal has more than one locale, so single-language portals
@@ -149,10 +149,10 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         try
                         {
                             // The setting is expected as "tab--module", for example "57--412". The
-                            // second part starts at IndexOf("--") + 1, so for "57--412" it is
-                            // "-412" and parses as -412. When "--" is missing, IndexOf returns -1
-                            // and Substring throws, which lands in the catch below.
-                            if (int.TryParse(GetCalendarSettings().DetailsModule.Substring(0, GetCalendarSettings().DetailsModule.IndexOf("--")), out CalendarYear) && int.TryParse(GetCalendarSettings().DetailsModule.Substring(GetCalendarSettings().DetailsModule.IndexOf("--") + 1), out CalendarMonth))
+                            // second part starts after the "--", so for "57--412" it is 412. When
+                            // "--" is missing, IndexOf returns -1 and Substring throws, which lands
+                            // in the catch below.
+                            if (int.TryParse(GetCalendarSettings().DetailsModule.Substring(0, GetCalendarSettings().DetailsModule.IndexOf("--")), out CalendarYear) && int.TryParse(GetCalendarSettings().DetailsModule.Substring(GetCalendarSettings().DetailsModule.IndexOf("--") + 2), out CalendarMonth))
                             {
                                 // Only administrators and superusers are told that the target
                                 // module is not a valid details module. Other users get no
@@ -185,7 +185,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                             // Accept types skips this.
                             if (ms != null && Request.AcceptTypes != null && ms.EnableWebpImages && (Request.AcceptTypes.Contains("image/webp")))
                             {
-                                SetUseWebpImages(true);
+                                BrowserSupportsWebp = true;
                             }
 
                             if (ps != null && ms != null)
@@ -217,7 +217,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         dayOffset = ModuleId;
                         try
                         {
-                            if (int.TryParse(GetCalendarSettings().MonthlyArchiveModule.Substring(0, GetCalendarSettings().MonthlyArchiveModule.IndexOf("--")), out displayedDayCount) && int.TryParse(GetCalendarSettings().MonthlyArchiveModule.Substring(GetCalendarSettings().MonthlyArchiveModule.IndexOf("--") + 1), out dayOffset))
+                            if (int.TryParse(GetCalendarSettings().MonthlyArchiveModule.Substring(0, GetCalendarSettings().MonthlyArchiveModule.IndexOf("--")), out displayedDayCount) && int.TryParse(GetCalendarSettings().MonthlyArchiveModule.Substring(GetCalendarSettings().MonthlyArchiveModule.IndexOf("--") + 2), out dayOffset))
                             {
                                 if ((UserInfo.IsInRole(PortalSettings.AdministratorRoleName) || UserInfo.IsSuperUser) && !_IsModuleValid(dayOffset, displayedDayCount, "CalendarEventDetails"))
                                 {
@@ -260,7 +260,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         UpcomingEventsMonth = ModuleId;
                         try
                         {
-                            if (int.TryParse(GetCalendarSettings().OpenEventDetails.Substring(0, GetCalendarSettings().OpenEventDetails.IndexOf("--")), out UpcomingEventsYear) && int.TryParse(GetCalendarSettings().OpenEventDetails.Substring(GetCalendarSettings().OpenEventDetails.IndexOf("--") + 1), out UpcomingEventsMonth))
+                            if (int.TryParse(GetCalendarSettings().OpenEventDetails.Substring(0, GetCalendarSettings().OpenEventDetails.IndexOf("--")), out UpcomingEventsYear) && int.TryParse(GetCalendarSettings().OpenEventDetails.Substring(GetCalendarSettings().OpenEventDetails.IndexOf("--") + 2), out UpcomingEventsMonth))
                             {
                                 if ((UserInfo.IsInRole(PortalSettings.AdministratorRoleName) || UserInfo.IsSuperUser) && !_IsModuleValid(UpcomingEventsMonth, UpcomingEventsYear, "CalendarEventDetails"))
                                 {
@@ -522,7 +522,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                         var gIndex = 0;
                                         foreach (var _curArticle in upcomingEvents_)
                                         {
-                                            var articleLink = BuildArticleLink(_curArticle.UserID.ToString(), GetCalendarSettings().UpcomingEventsUserIDInLink, _curArticle.ArticleID.ToString(), _curArticle.RecurringID.ToString(), _curArticle.TitleLink, _curArticle.LinkTabId, _curArticle.LinkModuleId, _curArticle.DetailType, _curArticle.DetailTypeData, GetIsPostbackPending() ? _curArticle.Categories : null);
+                                            var articleLink = GetArticleUrl(_curArticle.UserID.ToString(), GetCalendarSettings().UpcomingEventsUserIDInLink, _curArticle.ArticleID.ToString(), _curArticle.RecurringID.ToString(), _curArticle.TitleLink, _curArticle.LinkTabId, _curArticle.LinkModuleId, _curArticle.DetailType, _curArticle.DetailTypeData, GetIsPostbackPending() ? _curArticle.Categories : null);
 
                                             // Events with no usable link, meaning an empty link or
                                             // "#", are rendered as plain text instead of an
@@ -555,7 +555,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                     sb.Append(ResourceStrings.StringTable.GetString(2282));
                                     foreach (var _curArticle in upcomingEvents_)
                                     {
-                                        string articleLink_ = BuildArticleLink(_curArticle.UserID.ToString(), GetCalendarSettings().UpcomingEventsUserIDInLink, _curArticle.ArticleID.ToString(), _curArticle.RecurringID.ToString(), _curArticle.TitleLink, _curArticle.LinkTabId, _curArticle.LinkModuleId, _curArticle.DetailType, _curArticle.DetailTypeData, GetIsPostbackPending() ? _curArticle.Categories : null);
+                                        string articleLink_ = GetArticleUrl(_curArticle.UserID.ToString(), GetCalendarSettings().UpcomingEventsUserIDInLink, _curArticle.ArticleID.ToString(), _curArticle.RecurringID.ToString(), _curArticle.TitleLink, _curArticle.LinkTabId, _curArticle.LinkModuleId, _curArticle.DetailType, _curArticle.DetailTypeData, GetIsPostbackPending() ? _curArticle.Categories : null);
 
                                         if (string.IsNullOrEmpty(articleLink_) || articleLink_ == "#")
                                         {

@@ -10,10 +10,8 @@ using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Modules.Actions;
 using EvriRen.Modules.LanraVexNews.Library.Core;
 using DotNetNuke.Entities.Users;
-using DotNetNuke.Entities.Profile;
 using EvriRen.Modules.LanraVexNews.Library.Core.Permissions;
 using EvriRen.Modules.LanraVexNews.Library.Core.BLL;
-using EvriRen.Modules.LanraVexNews.Library.Core.Utils;
 using EvriRen.Modules.LanraVexNews.Library.Core.Extensions;
 using System.Globalization;
 

@@ -125,7 +125,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                             // falls back to "de.js".
                             if (!String.IsNullOrEmpty(GetPageTitle()))
                             {
-                                if (System.IO.File.Exists(Server.MapPath(this._ControlPath + "Locale/" + GetPageTitle() + ".js")))
+                                if (System.IO.File.Exists(Server.MapPath(this.ControlPath + "Locale/" + GetPageTitle() + ".js")))
                                     BestFullCalendarLanguage = GetPageTitle();
                                 else
                                 {
@@ -133,7 +133,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                     if (GetPageTitle().Contains("-"))
                                     {
                                         archiveLocale = archiveLocale.Substring(0, archiveLocale.IndexOf("-")).ToLower();
-                                        if (System.IO.File.Exists(Server.MapPath(this._ControlPath + "Locale/" + archiveLocale + ".js")))
+                                        if (System.IO.File.Exists(Server.MapPath(this.ControlPath + "Locale/" + archiveLocale + ".js")))
                                             BestFullCalendarLanguage = archiveLocale;
                                     }
                                 }
@@ -145,7 +145,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                 // full-name-then-neutral fallback.
                                 if (PortalSettings.DefaultLanguage != "en-US")
                                 {
-                                    if (System.IO.File.Exists(Server.MapPath(this._ControlPath + "Locale/" + PortalSettings.DefaultLanguage + ".js")))
+                                    if (System.IO.File.Exists(Server.MapPath(this.ControlPath + "Locale/" + PortalSettings.DefaultLanguage + ".js")))
                                         BestFullCalendarLanguage = PortalSettings.DefaultLanguage;
                                     else
                                     {
@@ -153,7 +153,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                         if (PortalSettings.DefaultLanguage.Contains("-"))
                                         {
                                             defaultLocale = defaultLocale.Substring(0, defaultLocale.IndexOf("-")).ToLower();
-                                            if (System.IO.File.Exists(Server.MapPath(this._ControlPath + "Locale/" + defaultLocale + ".js")))
+                                            if (System.IO.File.Exists(Server.MapPath(this.ControlPath + "Locale/" + defaultLocale + ".js")))
                                                 BestFullCalendarLanguage = defaultLocale;
                                         }
                                     }

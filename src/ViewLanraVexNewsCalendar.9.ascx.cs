@@ -8,20 +8,15 @@ using DotNetNuke.Entities.Modules;
 using System.Data.SqlClient;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Security;
-using DotNetNuke.Services.FileSystem;
-using DotNetNuke.Entities.Urls;
 using DotNetNuke.Services.Localization;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
-using DotNetNuke.Framework.JavaScriptLibraries;
 using System.Globalization;
 using DotNetNuke.Services.Url.FriendlyUrl;
-using DotNetNuke.Entities.Portals.Internal;
 using EvriRen.Modules.LanraVexNews.Controllers;
 using EvriRen.Modules.LanraVexNews.Events;
 using DotNetNuke.Framework;
 using System.Web.UI;
-using DotNetNuke.UI.Utilities;
 using System.Web;
 using EvriRen.Modules.LanraVexNews.NewsDataController;
 using EvriRen.Modules.LanraVexNews.Common.View;
@@ -162,7 +157,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
         {
             // A null category list is passed when advanced icons are off. This keeps categories
             // out of the link in that case.
-            string link = NavToArticleDetailPage(arty.UserID.ToString(), isSpecial, arty.ArticleID.ToString(), arty.RecurringID.ToString(), arty.TitleLink, arty.LinkTabId, arty.LinkModuleId, arty.DetailType, arty.DetailTypeData, GetIsAdvancedIconsShown() ? arty.Categories : null);
+            string link = GetArticleUrl(arty.UserID.ToString(), isSpecial, arty.ArticleID.ToString(), arty.RecurringID.ToString(), arty.TitleLink, arty.LinkTabId, arty.LinkModuleId, arty.DetailType, arty.DetailTypeData, GetIsAdvancedIconsShown() ? arty.Categories : null);
             // An empty link or "#" means there is no detail page. An anchor without href is
             // rendered, so the layout and styles stay the same as for a real link.
             if (string.IsNullOrEmpty(link) || link == "#")
@@ -198,7 +193,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             }
 
             // The recurring id is passed here, so the link opens the specific occurrence.
-            string link = NavToArticleDetailPage(arty.UserID.ToString(), isSpecial, arty.ArticleID.ToString(), arty.RecurringID.ToString(), arty.TitleLink, arty.LinkTabId, arty.LinkModuleId, arty.DetailType, arty.DetailTypeData, GetIsAdvancedIconsShown() ? arty.Categories : null);
+            string link = GetArticleUrl(arty.UserID.ToString(), isSpecial, arty.ArticleID.ToString(), arty.RecurringID.ToString(), arty.TitleLink, arty.LinkTabId, arty.LinkModuleId, arty.DetailType, arty.DetailTypeData, GetIsAdvancedIconsShown() ? arty.Categories : null);
             ret.Append("<div class=\"pEvent\">");
             ret.Append("<div class=\"pEventTime" + categoryStyle + "\">" + FormatDateRange(arty.StartDate, arty.EndDate, arty.WholeDay, arty.ShowEndDate) + GetEventCssClass() + "</div>");
             ret.Append("<div class=\"pEventBody" + categoryStyle + "\"><div class=\"pEventContent" + categoryStyle + "\">");
@@ -258,7 +253,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
         {
             // Null is passed as the recurring id so the title always links to the article itself,
             // not to one occurrence.
-            string link = NavToArticleDetailPage(arty.UserID.ToString(), isSpecial, arty.ArticleID.ToString(), null, arty.TitleLink, arty.LinkTabId, arty.LinkModuleId, arty.DetailType, arty.DetailTypeData, GetIsAdvancedIconsShown() ? arty.Categories : null);
+            string link = GetArticleUrl(arty.UserID.ToString(), isSpecial, arty.ArticleID.ToString(), null, arty.TitleLink, arty.LinkTabId, arty.LinkModuleId, arty.DetailType, arty.DetailTypeData, GetIsAdvancedIconsShown() ? arty.Categories : null);
             if (string.IsNullOrEmpty(link) || link == "#")
             {
                 // Without a detail page the title is a plain span, not an anchor.

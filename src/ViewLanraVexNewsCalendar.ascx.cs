@@ -81,7 +81,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
         private Boolean showArchive;
         private Boolean showEvents;
         private CalendarSettings calendarSettings;
-        private NewsDataController newsController;
+        private Library.Core.NewsDataController newsController;
         private List<NewsDataController.CalendarArticle> calendarArticles;
         private Boolean isLoadingArticles;
         private Boolean isCalendarInitialized;
@@ -220,8 +220,8 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
         private CalendarSettings GetCalendarSettings() { return calendarSettings; }
         private void SetCalendarSettings(CalendarSettings value) { calendarSettings = value; }
 
-        private NewsDataController GetNewsController() { return newsController; }
-        private void SetNewsController(NewsDataController value) { newsController = value; }
+        private Library.Core.NewsDataController GetNewsController() { return newsController; }
+        private void SetNewsController(Library.Core.NewsDataController value) { newsController = value; }
 
         private List<NewsDataController.CalendarArticle> GetCalendarArticles() { return calendarArticles; }
         private void SetCalendarArticles(List<NewsDataController.CalendarArticle> value) { calendarArticles = value; }

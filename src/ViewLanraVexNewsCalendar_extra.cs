@@ -12,7 +12,6 @@ using EvriRen.Modules.LanraVexNews.Library.Core;
 using DotNetNuke.Entities.Users;
 using System.Globalization;
 using DotNetNuke.Entities.Modules;
-using DotNetNuke.Services.Tokens;
 using System.Text;
 
 

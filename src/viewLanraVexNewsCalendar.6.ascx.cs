@@ -94,7 +94,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             {
                 // The upcoming-events RSS link uses the upcoming-events year and month rather than
                 // the year and month of the calendar being shown.
-                phUpcomingEventsIcons.Controls.Add(new LiteralControl(ResourceStrings.StringTable.RcnvSLdFvT(16798) + W93FotaE3(UpcomingEventsYear, UpcomingEventsMonth) + ResourceStrings.StringTable.RcnvSLdFvT(16132) + _(ResourceStrings.StringTable.RcnvSLdFvT(16628)) + "\" >" + _(ResourceStrings.StringTable.RcnvSLdFvT(16682)) + "</a>"));
+                phUpcomingEventsIcons.Controls.Add(new LiteralControl(ResourceStrings.StringTable.RcnvSLdFvT(16798) + BuildCalendarDayViewUrl(UpcomingEventsYear, UpcomingEventsMonth) + ResourceStrings.StringTable.RcnvSLdFvT(16132) + _(ResourceStrings.StringTable.RcnvSLdFvT(16628)) + "\" >" + _(ResourceStrings.StringTable.RcnvSLdFvT(16682)) + "</a>"));
             }
 
 
@@ -159,11 +159,11 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         // When the calendar is visible, an event marks every day from its start
                         // date to its end date, both included. An event from the 3rd to the 5th
                         // marks the 3rd, 4th and 5th. Otherwise only the start date is marked.
-                        vrCObjectsWithdates = (from art in GetCalendarArticles() where e.Day.Date >= art.EventStartDate.Date && e.Day.Date <= art.EventEndDate.Date select art).ToList();
+                        vrCObjectsWithdates = (from art in GetCalendarArticles() where e.Day.Date >= art.StartDate.Date && e.Day.Date <= art.EndDate.Date select art).ToList();
                     }
                     else
                     {
-                        vrCObjectsWithdates = (from myCal in GetCalendarArticles() where myCal.EventStartDate.Date == e.Day.Date select myCal).ToList();
+                        vrCObjectsWithdates = (from myCal in GetCalendarArticles() where myCal.StartDate.Date == e.Day.Date select myCal).ToList();
                     }
 
 
@@ -210,7 +210,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                     // cell, and ties on the same publish time go to the highest ArticleId. An item
                     // matched by more than one rule above is counted once per rule, which does not
                     // change which item is last.
-                    var oArticleLast = lAticles.OrderBy(x => ((CalendarArticleMeta)x).PublishDate).ThenBy(x => ((CalendarArticleMeta)x).ArticleId).Last();
+                    var oArticleLast = lAticles.OrderBy(x => ((CalendarArticleMeta)x).PublishDate).ThenBy(x => ((CalendarArticleMeta)x).ArticleID).Last();
 
                     var strCategoryCssClass = GetCategoryCssClass2().GetCategoryCssClass(oArticleLast.CssCategoryClasses);
 
@@ -334,7 +334,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             {
                 // The day list is written to the cache only after rendering has filled it. An
                 // empty list is never stored.
-                edsCacheManager.SetCache(Yh0sIgHOVR(), GetCalendarDays());
+                edsCacheManager.SetCache(BuildArchiveCacheKey(), GetCalendarDays());
             }
         }
         #endregion

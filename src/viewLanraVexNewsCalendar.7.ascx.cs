@@ -3,7 +3,6 @@
 using System.Text;
 using System.Web;
 using System.Web.UI.WebControls;
-using DotNetNuke.ComponentModel;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Modules.Actions;
 using EvriRen.Modules.LanraVexNews.Library.Core;
@@ -133,14 +132,14 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                     if (newsAndEvents == 1) //if however only 1 message to display, lets build the custom view or default
                     {
                         // The details template is used only if it exists and
-                        // get_CalendarArticles() is non-null. Otherwise the item is rendered with
+                        // CalendarArticles is non-null. Otherwise the item is rendered with
                         // the event or news default markup.
                         if (GetCalendarSettings().TemplateInfo.CalendarTooltipDetailsTemplateExists &&
-                            get_CalendarArticles() != null)
+                            CalendarArticles != null)
                         {
                             //use tooltip details template/placeholders
                             newsStringBuilder.Append("<div class=\"LanraVexNewsToolTip\">");
-                            var html = get_CalendarArticles().GetHTMLDisplayListBySettings(newsAndEventsOB[0], 0,
+                            var html = CalendarArticles.GetHTMLDisplayListBySettings(newsAndEventsOB[0], 0,
                                 UserInfo, defaultPage.Title, PortalSettings, false);
                             ReplaceTokens(ref html, newsAndEventsOB[0]);
                             newsStringBuilder.Append(html);
@@ -171,14 +170,14 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         // wrapped later with the list header and footer, or with the default
                         // markup.
                         if (GetCalendarSettings().TemplateInfo.CalendarTooltipListTemplateExists &&
-                            get_EventArticles() != null)
+                            EventArticles != null)
                         {
                             // The running position of each item in the sorted list is passed to
                             // the template.
                             var thisOne = 0;
                             foreach (var nae in newsAndEvents2)
                             {
-                                var html = get_EventArticles().GetHTMLDisplayListBySettings(nae, thisOne, UserInfo,
+                                var html = EventArticles.GetHTMLDisplayListBySettings(nae, thisOne, UserInfo,
                                     defaultPage.Title, PortalSettings, false);
                                 ReplaceTokens(ref html, nae);
                                 eventStringBuilder.Append(html);
@@ -252,7 +251,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         // This must test the same condition as 150. The list template markup is
                         // only in eventStringBuilder when that condition held.
                         if (GetCalendarSettings().TemplateInfo.CalendarTooltipListTemplateExists &&
-                            get_EventArticles() != null)
+                            EventArticles != null)
                         {
                             var html = GetCalendarSettings().TemplateInfo.CalendarTooltipListHeaderHtml
                                        + eventStringBuilder.ToString()

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Xml.Linq;
+using DotNetNuke.Common;
+using DotNetNuke.Common.Utilities;
+using DotNetNuke.Entities.Modules;
+using DotNetNuke.Entities.Portals;
+using DotNetNuke.Entities.Tabs;
+using DotNetNuke.Entities.Users;
+using DotNetNuke.Services.Localization;
+using DotNetNuke.Services.Url.FriendlyUrl;
+using EvriRen.Modules.LanraVexNews.Library.Core.BLL;
+using EvriRen.Modules.LanraVexNews.Library.Core.Extensions;
+using EvriRen.Modules.LanraVexNews.Library.Core.Permissions;
+using static ResourceStrings.StringTable;
+
+namespace EvriRen.Modules.LanraVexNews.Library.Core
+{
+    /// <summary>The base of the news module's views: resources, theme, links and module checks.</summary>
+    public class NewsBase : PortalModuleBase
+    {
+        private ThemeController themeController;
+
+        /// <summary>Set when the browser accepts WebP and the news module serves it.</summary>
+        protected bool BrowserSupportsWebp { get; set; }
+
+        /// <summary>The module's resource text; empty for a missing key.</summary>
+        protected string _(string key) => Localization.GetString(key, LocalResourceFile) ?? string.Empty;
+
+        /// <summary>The resource text, HTML-encoded when asked for.</summary>
+        protected string _(string key, bool htmlEncode) => htmlEncode ? HttpUtility.HtmlEncode(_(key)) : _(key);
+
+        protected string GetLocalizedString(string key) => _(key);
+
+        protected bool _UseFriendlyUrls => new SettingsController().GetPortalSettings(PortalId)?.UseFriendlyUrls ?? false;
+
+        /// <summary>True when that tab holds that module and it is of the given definition.</summary>
+        protected bool _IsModuleValid(int moduleId, int tabId, string moduleDefinition) =>
+            new ModuleController().GetModule(moduleId, tabId)?.ModuleDefinition == moduleDefinition;
+
+        protected ThemeController GetThemeController() => themeController ?? (themeController = new ThemeController(this));
+
+        /// <summary>
+        /// The detail page of an article or event occurrence. "" or "#" means it has none: the
+        /// "None" detail type, or a details page without a tab.
+        /// </summary>
+        protected string GetArticleUrl(string userId, bool userIdInLink, string articleId, string recurringId, string titleLink,
+            int linkTabId, int linkModuleId, string detailType, string detailTypeData, List<string> categories)
+        {
+            if (detailType == "None") return "#";
+            if (detailType == "Link") return detailTypeData;
+            if (linkTabId <= 0) return string.Empty;
+            var parameters = new List<string> { "mid=" + linkModuleId, "art=" + articleId };
+            if (!string.IsNullOrEmpty(recurringId)) parameters.Add("rid=" + recurringId);
+            if (!string.IsNullOrEmpty(titleLink)) parameters.Add("title=" + HttpUtility.UrlEncode(titleLink));
+            if (userIdInLink) parameters.Add("userid=" + userId);
+            if (categories != null && categories.Count > 0) parameters.Add("cats=" + HttpUtility.UrlEncode(string.Join(",", categories)));
+            return _UseFriendlyUrls
+                ? FriendlyUrlProvider.Instance().FriendlyUrl(new TabController().GetTab(linkTabId, PortalId, false), "~/Default.aspx?tabid=" + linkTabId + "&" + string.Join("&", parameters))
+                : Globals.NavigateURL(linkTabId, "", parameters.ToArray());
+        }
+    }
+
+    /// <summary>Passes the page to the resource helpers of a view.</summary>
+    public class ResourceManager
+    {
+        public Page Page { get; }
+        public ResourceManager(Page page) { Page = page; }
+    }
+
+    public class UrlMeta
+    {
+        public int TabId { get; }
+        public int ModuleId { get; }
+        public UrlMeta(int tabId, int moduleId) { TabId = tabId; ModuleId = moduleId; }
+    }
+
+    public enum NewsControlType { Calendar, CalendarList }
+
+    public class RequestControlMeta
+    {
+        public NewsControlType ControlType { get; }
+        public int TabId { get; }
+        public int ModuleId { get; }
+        public bool ShowAllCategories { get; }
+        public RequestControlMeta(NewsControlType controlType, int tabId, int moduleId, bool showAllCategories)
+        {
+            ControlType = controlType; TabId = tabId; ModuleId = moduleId; ShowAllCategories = showAllCategories;
+        }
+    }
+
+    /// <summary>Writes to the site's App_Data/LanraVexNews.log; logging never throws.</summary>
+    public static class DataAccess
+    {
+        public static void LogException(Exception ex, string source, int userId, PortalSettings portalSettings) =>
+            Write(source + " (user " + userId + "): " + ex);
+
+        public static void LogMessage(string message, string source, int userId, int moduleId, PortalSettings portalSettings) =>
+            Write(source + " (user " + userId + ", module " + moduleId + "): " + message);
+
+        private static void Write(string line)
+        {
+            try { File.AppendAllText(HttpContext.Current.Server.MapPath("~/App_Data/LanraVexNews.log"), DateTime.UtcNow.ToString("o") + " " + line + Environment.NewLine); }
+            catch (Exception) { }
+        }
+    }
+
+    public static class edsCacheManager
+    {
+        /// <summary>Stores into the host cache; a null value clears the key.</summary>
+        public static void SetCache(string key, object value) => DataCache.SetCache(key, value);
+
+        /// <summary>The characters the portal replaces in friendly URLs, from its news settings.</summary>
+        public static Dictionary<string, string> GetSEOReplaceCharacters(int portalId) =>
+            Controllers.NewsDataStore.Load().Elements("portal").Where(p => (int)p.Attribute("id") == portalId).Elements("seoReplace")
+                .ToDictionary(r => (string)r.Attribute("from"), r => (string)r.Attribute("to"));
+    }
+
+    public static class FileHelper
+    {
+        /// <summary>The file's text, or empty when it is missing or unreadable.</summary>
+        public static string ReadFile(string path)
+        {
+            try { return File.Exists(path) ? File.ReadAllText(path) : string.Empty; }
+            catch (IOException) { return string.Empty; }
+        }
+    }
+
+    public static class CommonHelper
+    {
+        public static class DateTimeHelper
+        {
+            /// <summary>A UTC time in the portal's time zone.</summary>
+            public static DateTime ConvertDateTimeFromUTC(DateTime utc, PortalSettings portalSettings, UserInfo user) =>
+                TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Unspecified), portalSettings.TimeZone);
+        }
+    }
+
+    /// <summary>The links of the news module's other views (day list, iCal feeds).</summary>
+    public static class LanraVexNewsLinkManager
+    {
+        public static string CreateListArticlesLinkByDay(int portalId, int moduleId, bool showAllCategories, bool autoAddChildCategories, bool displayAllAuthors,
+            bool useFriendlyUrls, string socialQuery, bool hideUnlocalizedItems, string itemTypeKey, int day, int month, int year, int tabId, int listModuleId)
+        {
+            var parameters = new[] { "mid=" + listModuleId, "calmid=" + moduleId, "dt=" + day + "-" + month + "-" + year,
+                autoAddChildCategories ? "chld=1" : (showAllCategories ? "" : "ctin=1"), displayAllAuthors ? "" : "usin=1",
+                hideUnlocalizedItems ? "huli=1" : "", (itemTypeKey ?? "").Replace("&", ""), socialQuery }.Where(p => !string.IsNullOrEmpty(p)).ToArray();
+            return useFriendlyUrls
+                ? FriendlyUrlProvider.Instance().FriendlyUrl(new TabController().GetTab(tabId, portalId, false), "~/Default.aspx?tabid=" + tabId + "&" + string.Join("&", parameters))
+                : Globals.NavigateURL(tabId, "", parameters);
+        }
+
+        public static string CreateCalendarMonthlyEventsiCalUrl(int portalId, int moduleId, int eventsModuleId, bool isSocial, int categoryId, int authorId) =>
+            ICalUrl("monthly", portalId, moduleId, eventsModuleId, isSocial, categoryId, authorId);
+
+        public static string CreateCalendarUpcomingEventsiCalUrl(int portalId, int moduleId, int eventsModuleId, bool isSocial, int categoryId, int authorId) =>
+            ICalUrl("upcoming", portalId, moduleId, eventsModuleId, isSocial, categoryId, authorId);
+
+        private static string ICalUrl(string type, int portalId, int moduleId, int eventsModuleId, bool isSocial, int categoryId, int authorId) =>
+            "~/DesktopModules/LanraVexNews/Services/iCal.ashx?type=" + type + "&pid=" + portalId + "&mid=" + moduleId + "&emid=" + eventsModuleId
+            + (isSocial ? "&catid=" + categoryId + "&authorid=" + authorId : "");
+    }
+
+    /// <summary>The portal's home directory, where article images are kept.</summary>
+    public class SharingInfo
+    {
+        public string HomeDirectory { get; }
+        public SharingInfo(int portalId, string applicationPath)
+        {
+            HomeDirectory = applicationPath.TrimEnd('/') + "/Portals/" + portalId;
+        }
+    }
+}
+
+namespace EvriRen.Modules.LanraVexNews
+{
+    using EvriRen.Modules.LanraVexNews.Library.Core;
+
+    /// <summary>Renders items with a tooltip template, replacing the item tokens.</summary>
+    public class ArticleList
+    {
+        private readonly TokenAnalizerOptions options;
+        private readonly string templateHtml;
+
+        public ArticleList(HttpRequest request, PortalSettings portalSettings, UserInfo user, NewsPortalSettings newsPortalSettings, NewsModuleSettings newsModuleSettings,
+            ArticlePermissions permissions, UrlMeta urlMeta, RequestControlMeta controlMeta, TokenAnalizerOptions options, string listName, string controlPath,
+            int itemCount, string locale, string socialQuery, string tokenResx, string templateResx, string repeatResx, string repeatTokenResx, bool isPaged, string templateHtml)
+        {
+            this.options = options;
+            this.templateHtml = templateHtml ?? string.Empty;
+        }
+
+        public string GetHTMLDisplayListBySettings(CalendarArticleMeta item, int index, UserInfo user, string pageTitle, PortalSettings portalSettings, bool isFirstPage)
+        {
+            var summary = StringHelpers.RemoveTokensFromArticle(HttpUtility.HtmlDecode(item.Summary ?? ""));
+            return templateHtml
+                .Replace("[-article:title-]", HttpUtility.HtmlEncode(options.TitleLength > 0 ? StringHelpers.StringCut(item.Title, options.TitleLength) : item.Title))
+                .Replace("[-article:summary-]", options.SummaryLength > 0 ? StringHelpers.StringCut(summary, options.SummaryLength) : summary)
+                .Replace("[-article:date-]", item.PublishDate.ToShortDateString())
+                .Replace("[-event:start-]", item.StartDate.ToString("g"))
+                .Replace("[-event:end-]", item.EndDate.ToString("g"))
+                .Replace("[-article:index-]", index.ToString(CultureInfo.InvariantCulture));
+        }
+    }
+}
+
+namespace EvriRen.Modules.LanraVexNews.Library.Core.Extensions
+{
+    /// <summary>Registers a view's theme, style, scripts and style sheets with the page.</summary>
+    public class ThemeController
+    {
+        private const string ThemesPath = "~/DesktopModules/LanraVexNews/Themes/";
+        private readonly Control view;
+        private string styleName = "";
+
+        public ThemeController(Control view) { this.view = view; }
+
+        public string ThemeName { get; private set; } = "";
+
+        public void SetTheme(string themeName) { ThemeName = themeName; }
+
+        /// <summary>The style is the theme's style file name without its extension.</summary>
+        public void SetStyleFromFilename(string fileName) { styleName = string.IsNullOrEmpty(fileName) ? "" : Path.GetFileNameWithoutExtension(fileName); }
+
+        public void LoadThemeAndStyle()
+        {
+            RegisterStyleSheet(ThemesPath + ThemeName + "/" + ThemeName + ".css");
+            if (styleName.Length > 0) RegisterStyleSheet(ThemesPath + ThemeName + "/styles/" + styleName + ".css");
+        }
+
+        /// <summary>The CSS class of the style, or empty without one.</summary>
+        public string GenerateStyleClasses() => styleName.Length > 0 ? "eds_style_" + styleName : "";
+
+        /// <summary>A path without "~/" or "/" is a file of the theme.</summary>
+        public void RegisterStyleSheet(string path)
+        {
+            var url = view.ResolveUrl(path.StartsWith("~/") || path.StartsWith("/") ? path : ThemesPath + ThemeName + "/" + path);
+            var header = view.Page.Header;
+            if (header == null || header.Controls.OfType<HtmlLink>().Any(l => l.Href == url)) return;
+            var link = new HtmlLink { Href = url };
+            link.Attributes["rel"] = "stylesheet";
+            link.Attributes["type"] = "text/css";
+            header.Controls.Add(link);
+        }
+
+        public void RegisterScript(string path) =>
+            view.Page.ClientScript.RegisterClientScriptInclude(typeof(ThemeController), path, view.ResolveUrl(path));
+
+        /// <summary>A jQuery plug-in, registered after the host's jQuery.</summary>
+        public void RegisterJqueryScript(string library, string path) =>
+            view.Page.ClientScript.RegisterClientScriptInclude(typeof(ThemeController), library + ":" + path, view.ResolveUrl(path));
+    }
+}
