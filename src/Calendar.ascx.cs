@@ -86,7 +86,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         if (lstEvents.Count > 0)
                         {
                             lstCalendarArticles.AddRange(lstEvents);
-                            dayCellClassBuilder.Append("<br>");
+                            dayCellClassBuilder.Append(" DayCellHasEvents");
                             foreach (var calendarArticle in lstEvents)
                             {
                                 RegisterCategories(calendarArticle.CssCategoryClasses, ref articleCategoryCssClasses);
@@ -230,7 +230,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                             if (lstEventCategories.Count > 0)
                             {
                                 articleList.AddRange(lstEventCategories);
-                                dayCellClassBuilder.Append("<br>");
+                                dayCellClassBuilder.Append(" DayCellHasEvents");
                                 foreach (var calendarArticle in lstEventCategories)
                                 {
                                     RegisterCategories(calendarArticle.CssCategoryClasses, ref articleCategoryCssClasses);
@@ -297,33 +297,34 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                     dayCellClassBuilder.Append(" " + GetArticleCategoryCssClass2().diCategoryCssClassName[className]);
                 }
 
-                // The upcoming-events copy is taken here, before the SelectedDayCell and Today
+                // The upcoming-events copy is taken here, before the Today and SelectedDayCell
                 // classes are appended. Its CellCssClass therefore never carries those two
                 // classes, and moving this block below them would change what is stored.
                 if (GetShowUpcomingEvents())
                 {
                     var calendarDay = new CalendarDay();
 
-                    // The stored date is day/month/year without zero padding, so day 5 of month 3
-                    // gives "5/3/" followed by the year.
-                    calendarDay.CurrentDateTime = e.Day.Date.Day + @"/" + e.Day.Date.Month + @"/" + e.Day.Date.Year;
+                    // The stored date is day-month-year without zero padding, the key
+                    // calDateCached_DayRender looks up, so day 5 of month 3 gives "5-3-" followed
+                    // by the year.
+                    calendarDay.CurrentDateTime = e.Day.Date.Day + @"-" + e.Day.Date.Month + @"-" + e.Day.Date.Year;
                     calendarDay.CellText = e.Cell.Text;
                     calendarDay.IsSelectable = e.Day.IsSelectable;
                     calendarDay.CellCssClass = dayCellClassBuilder.ToString();
                     GetCalendarDays().Add(calendarDay);
                 }
 
-                // SelectedDayCell marks the day equal to the visible month's date.
+                // Today marks the day equal to the visible month's date (the portal's today).
                 if (e.Day.Date == GetVisibleMonth().Date)
                 {
-                    dayCellClassBuilder.Append(" SelectedDayCell");
+                    dayCellClassBuilder.Append(" Today");
                 }
 
-                // The Today class is given to the day matching the calendar control's selected
-                // date.
+                // The SelectedDayCell class is given to the day matching the calendar control's
+                // selected date.
                 if (e.Day.Date == calDate.SelectedDate.Date)
                 {
-                    dayCellClassBuilder.Append(" Today");
+                    dayCellClassBuilder.Append(" SelectedDayCell");
                 }
 
                 e.Cell.CssClass = dayCellClassBuilder.ToString();

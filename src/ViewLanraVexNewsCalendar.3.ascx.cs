@@ -51,6 +51,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                     GetCalendarSettings().TemplateInfo_Init();
 
                     SetResourceManager(new ResourceManager(Page));
+                    SetIsEditMode(IsEditable);
 
                     // The news controller is created after the settings and user are known,
                     // because every data call below goes through it.
@@ -327,6 +328,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         {
                             SetIsCalendarInitialized(false);
                             lblCalMessage.Text = _("CalendarNoProfileParameters");
+                            lblCalMessage.Visible = true;
                             upCalendar.Visible = false;
                             return;
                         }
@@ -385,10 +387,8 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                             else
                             {
                                 earliestEvent = GetNewsController().CalendarGetLastUpcomingEvent(PortalId, ModuleId, GetCalendarSettings(), 0, 0, GetSelectedCategoryId());
-                                // A null result is also written to the cache. Reading it back with
-                                // "as CalendarLastUpcomingEventCache" then depends on what
-                                // SetCache stores.
-                                edsCacheManager.SetCache(BuildCalendarCacheKey(), earliestEvent);
+                                // A null result is also cached, wrapped so that it reads back.
+                                edsCacheManager.SetCache(BuildCalendarCacheKey(), new CalendarLastUpcomingEventCache { LastUpcomingEvent = earliestEvent });
                             }
                         }
                         else
@@ -699,13 +699,15 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                 }
 
                                 // When the theme template file is missing or empty, a built-in
-                                // default is used. That default has no ARCHIVEHEADER or
-                                // ARCHIVEFOOTER sections, so it leaves the header and footer empty
-                                // and no archive is rendered.
+                                // default is used: year rows in ARCHIVELOOP, month rows in
+                                // ARCHIVELOOPB, their token markers hidden in HTML comments.
                                 var template = FileHelper.ReadFile(Server.MapPath(ResourceStrings.StringTable.GetString(2620) + GetCalendarSettings().ModuleTheme + ResourceStrings.StringTable.GetString(2702) + GetCalendarSettings().ArchiveTemplate));
                                 if (string.IsNullOrEmpty(template))
                                 {
-                                    template = "<div class=\"div-article-archive-overview\"><div class=\"div-article-archive-header\"><h3>[ARCHIVEHEADER]</h3></div><div class=\"div-article-archive\"><ul class=\"ul-article-archive\">[ARCHIVELOOP][/ARCHIVELOOP]</ul></div></div>";
+                                    template = "[ARCHIVEHEADER]<div class=\"div-article-archive-overview\"><div class=\"div-article-archive\"><ul class=\"ul-article-archive\">[/ARCHIVEHEADER]"
+                                        + "[ARCHIVELOOP]<!--[ARCHIVECOLLAPSEDHEADER]" + ResourceStrings.StringTable.GetString(244) + "[/ARCHIVECOLLAPSEDHEADER][ARCHIVECOLLAPSEDHEADER]" + ResourceStrings.StringTable.GetString(264) + "[/ARCHIVECOLLAPSEDHEADER][ARCHIVECOLLAPSEDHEADER]" + ResourceStrings.StringTable.GetString(276) + "[/ARCHIVECOLLAPSEDHEADER]--><a href=\"" + ResourceStrings.StringTable.GetString(394) + "\">" + ResourceStrings.StringTable.GetString(456) + "</a> <span class=\"archiveCount\">(" + ResourceStrings.StringTable.GetString(502) + ")</span>[/ARCHIVELOOP]"
+                                        + "[ARCHIVELOOPB]<!--[ARCHIVECOLLAPSEDHEADER]" + ResourceStrings.StringTable.GetString(312) + "[/ARCHIVECOLLAPSEDHEADER][ARCHIVECOLLAPSEDHEADER]" + ResourceStrings.StringTable.GetString(334) + "[/ARCHIVECOLLAPSEDHEADER][ARCHIVECOLLAPSEDHEADER]" + ResourceStrings.StringTable.GetString(356) + "[/ARCHIVECOLLAPSEDHEADER]--><a href=\"" + ResourceStrings.StringTable.GetString(572) + "\">" + ResourceStrings.StringTable.GetString(628) + "</a> <span class=\"archiveCount\">(" + ResourceStrings.StringTable.GetString(684) + ")</span>[/ARCHIVELOOPB]"
+                                        + "[ARCHIVEFOOTER]</ul></div></div>[/ARCHIVEFOOTER]";
                                 }
 
                                 var tempArchiveHeader = string.Empty;
@@ -718,26 +720,23 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                 var tempPos = 0;
                                 if (template.Contains("[ARCHIVEHEADER]") && template.Contains("[/ARCHIVEHEADER]"))
                                 {
-                                    // Each offset is added to the start of the opening tag to skip
-                                    // past it. Because the offsets do not all equal the tag
-                                    // length, where each section starts depends on these exact
-                                    // numbers.
-                                    tempPos = template.IndexOf("[ARCHIVEHEADER]") + 21;
+                                    // Each section starts right after its opening tag.
+                                    tempPos = template.IndexOf("[ARCHIVEHEADER]") + "[ARCHIVEHEADER]".Length;
                                     tempArchiveHeader = template.Substring(tempPos, template.IndexOf("[/ARCHIVEHEADER]") - tempPos);
                                 }
                                 if (template.Contains("[ARCHIVELOOP]") && template.Contains("[/ARCHIVELOOP]"))
                                 {
-                                    tempPos = template.IndexOf("[ARCHIVELOOP]") + 19;
+                                    tempPos = template.IndexOf("[ARCHIVELOOP]") + "[ARCHIVELOOP]".Length;
                                     tempArchiveLoop = template.Substring(tempPos, template.IndexOf("[/ARCHIVELOOP]") - tempPos);
                                 }
                                 if (template.Contains("[ARCHIVELOOPB]") && template.Contains("[/ARCHIVELOOPB]"))
                                 {
-                                    tempPos = template.IndexOf("[ARCHIVELOOPB]") + 20;
+                                    tempPos = template.IndexOf("[ARCHIVELOOPB]") + "[ARCHIVELOOPB]".Length;
                                     tempArchiveLoop2 = template.Substring(tempPos, template.IndexOf("[/ARCHIVELOOPB]") - tempPos);
                                 }
                                 if (template.Contains("[ARCHIVEFOOTER]") && template.Contains("[/ARCHIVEFOOTER]"))
                                 {
-                                    tempPos = template.IndexOf("[ARCHIVEFOOTER]") + 21;
+                                    tempPos = template.IndexOf("[ARCHIVEFOOTER]") + "[ARCHIVEFOOTER]".Length;
                                     tempArchiveFooter = template.Substring(tempPos, template.IndexOf("[/ARCHIVEFOOTER]") - tempPos);
                                 }
 
@@ -758,15 +757,15 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                 var df = string.Empty;
                                 var scanHeader = tempArchiveLoop;
 
-                                // Each pass cuts the string after the next header tag, using an
-                                // offset of 16, and keeps the text up to the closing tag as the
-                                // label. Labels that contain "--" are skipped. If a closing tag is
-                                // missing, IndexOf returns -1 and Substring throws.
+                                // Each pass cuts the string after the next header tag and keeps
+                                // the text up to the closing tag as the label. Labels that contain
+                                // "--" are skipped. If a closing tag is missing, IndexOf returns -1
+                                // and Substring throws.
                                 while (scanHeader.Contains("[ARCHIVECOLLAPSEDHEADER]"))
                                 {
                                     var d = new TemplateToken();
 
-                                    df = scanHeader.Substring(scanHeader.IndexOf("[ARCHIVECOLLAPSEDHEADER]") + 16);
+                                    df = scanHeader.Substring(scanHeader.IndexOf("[ARCHIVECOLLAPSEDHEADER]") + "[ARCHIVECOLLAPSEDHEADER]".Length);
                                     scanHeader = df;
                                     df = df.Substring(0, df.IndexOf("[/ARCHIVECOLLAPSEDHEADER]"));
 
@@ -787,7 +786,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                 {
                                     var d = new TemplateToken();
 
-                                    df = scanHeader.Substring(scanHeader.IndexOf("[ARCHIVECOLLAPSEDHEADER]") + 16);
+                                    df = scanHeader.Substring(scanHeader.IndexOf("[ARCHIVECOLLAPSEDHEADER]") + "[ARCHIVECOLLAPSEDHEADER]".Length);
                                     scanHeader = df;
                                     df = df.Substring(0, df.IndexOf("[/ARCHIVECOLLAPSEDHEADER]"));
 

@@ -31,9 +31,9 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             DateTime firstDayOfMonth = new DateTime(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, PortalSettings.TimeZone).Year,
                                                     TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, PortalSettings.TimeZone).Month, 1, 0, 0, 1);
 
-            CalendarDateRange nDateRange = new CalendarDateRange(firstDayOfMonth, FirstDayOfWeek.Monday);
+            CalendarDateRange nDateRange = new CalendarDateRange(firstDayOfMonth, calDate.FirstDayOfWeek);
 
-            if (GetCalendarSettings().PastEventsLimit == "1")
+            if (GetCalendarSettings().PastEventsLimit == "current")
             {
                 DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, PortalSettings.TimeZone);
 
@@ -62,7 +62,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         LoadCalendarData(nDateRange, nDateRange, true, IsGuestUnfilteredView());
                 }
             }
-            else if (GetCalendarSettings().PastEventsLimit == "2")
+            else if (GetCalendarSettings().PastEventsLimit == "days")
             {
                 DateTime dtBegin = nDateRange.GetStart();
                 // Moves the start to about one day before the current day, then back

@@ -57,9 +57,9 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         // with a single space.
                         string generatedCSS = GetThemeController().GenerateStyleClasses();
 
-                        MainDivClass = "divClass style=\"" + "class=\"eds_" + GetThemeController().ThemeName + "\" " +
+                        MainDivClass = "class=\"eds_" + GetThemeController().ThemeName + "\" " +
                             "modID=\"LanraVexNewsMaster_" + ModuleId +
-                            srchTemplate + (String.IsNullOrEmpty(generatedCSS) ? "" : " " + generatedCSS) + (String.IsNullOrEmpty(GetCalendarSettings().ArchiveTemplateGroup) ? "" : " temp=\"" + GetCalendarSettings().ArchiveTemplateGroup);
+                            srchTemplate + (String.IsNullOrEmpty(generatedCSS) ? "" : " " + generatedCSS) + "\"" + (String.IsNullOrEmpty(GetCalendarSettings().ArchiveTemplateGroup) ? "" : " temp=\"" + GetCalendarSettings().ArchiveTemplateGroup + "\"");
                     }
                     catch (Exception ex)
                     {
@@ -176,7 +176,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                             // inserted as they are, so they must be valid JavaScript literals.
                             // defaultView appears twice in the object, and in an object literal
                             // the later DefaultView entry wins over SelectedViews.
-                            sbJs.Append("jQuery(document).ready(function() {" + FullCalendarID + ".fullCalendar({"
+                            sbJs.Append("jQuery(document).ready(function() {$('#" + FullCalendarID + "').fullCalendar({"
                                 + "editable:false,"
                                 + "defaultView: '" + GetCalendarSettings().FullCalendarSettings.SelectedViews + "',"
                                 + "buttonText: {"
@@ -196,15 +196,15 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                 + "weekNumbers: " + GetCalendarSettings().FullCalendarSettings.WeekNumbers.ToString().ToLower() + ","
                                 + "defaultView: '" + GetCalendarSettings().FullCalendarSettings.DefaultView + "',"
                                 + "firstDay: " + ((int)Enum.Parse(typeof(System.Web.UI.WebControls.FirstDayOfWeek), GetCalendarSettings().FirstDayOfTheWeek, true)).ToString() + ","
-                                + "header: " + GetSelectedDateText() + ","
+                                + "header: '" + GetSelectedDateText() + "',"
                                 + "dateFormat: '" + Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern.ToUpper() + "',"
                                 + "maxNumItemsInCell: " + (GetCalendarSettings().NumOfItemsInCell > 0 ? (GetCalendarSettings().NumOfItemsInCell + 1).ToString() : "1") + ","
                                 + "root: '',"
                                 + "appPath: '" + Globals.ApplicationPath + "/'" + ","
-                                + "service: '" + Globals.ApplicationPath + "/DesktopModules/LanraVexNews/Services/CalendarService.ashx?name=" + this.PortalId + "&namemod=" + this.ModuleId + "&lid=" + GetIsEditMode().ToString().ToLowerInvariant() + "&tabId=" + this.TabId + "'" + (GetSelectedCategoryId().HasValue ? " + '&nitroParam='+ '" + GetSelectedCategoryId() : string.Empty)
-                                + "'" + (CategoryId > 0 ? " + '&IDnnArticleCategoryId='+ '" + CategoryId : string.Empty)
-                                + "'" + (LanguageId > 0 ? " + '&authorIds=>" + LanguageId : string.Empty)
-                                + "'" + (!String.IsNullOrEmpty(BestFullCalendarLanguage) ? " + '&ctlLocale='+ '" + BestFullCalendarLanguage + "'" : string.Empty)
+                                + "service: '" + Globals.ApplicationPath + "/DesktopModules/LanraVexNews/Services/CalendarService.ashx?name=" + this.PortalId + "&namemod=" + this.ModuleId + "&lid=" + GetIsEditMode().ToString().ToLowerInvariant() + "&tabId=" + this.TabId + "'" + (GetSelectedCategoryId().HasValue ? " + '&nitroParam='+ '" + GetSelectedCategoryId() + "'" : string.Empty)
+                                + (CategoryId > 0 ? " + '&IDnnArticleCategoryId='+ '" + CategoryId + "'" : string.Empty)
+                                + (LanguageId > 0 ? " + '&authorIds=" + LanguageId + "'" : string.Empty)
+                                + (!String.IsNullOrEmpty(BestFullCalendarLanguage) ? " + '&ctlLocale='+ '" + BestFullCalendarLanguage + "'" : string.Empty)
                                 + ","
                                 + (GetCalendarSettings().IsTooltipEnabled ? "TBtitle: '" + "eds_" + GetThemeController().ThemeName + (String.IsNullOrEmpty(GetCalendarSettings().DisplayStyle) ? "" : " " + GetCalendarSettings().DisplayStyle.Substring(0, GetCalendarSettings().DisplayStyle.LastIndexOf('.'))) + "'," : "")
                                 + "eventBackgroundColor:'#ffffff'," //Border color + background
@@ -287,7 +287,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                             // entries.
                                             if (dr.IsWithinSqlDateRange() && drTimeLapsedCurrentUpCommingEvent.IsWithinSqlDateRange())
                                             {
-                                                LoadCalendarData(dr, drTimeLapsedCurrentUpCommingEvent, false, IsGuestUnfilteredView());
+                                                LoadCalendarData(dr, drTimeLapsedCurrentUpCommingEvent, false, false);
                                             }
                                         }
                                         else
@@ -296,7 +296,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                                             if (dr.IsWithinSqlDateRange())
                                             {
-                                                LoadCalendarData(dr, dr, true, IsGuestUnfilteredView());
+                                                LoadCalendarData(dr, dr, true, false);
                                             }
                                         }
                                     }
@@ -377,7 +377,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                                                         if (dr.IsWithinSqlDateRange() && drTimeLapsedCurrentUpCommingEvent.IsWithinSqlDateRange())
                                                         {
-                                                            LoadCalendarData(dr, drTimeLapsedCurrentUpCommingEvent, false, IsGuestUnfilteredView());
+                                                            LoadCalendarData(dr, drTimeLapsedCurrentUpCommingEvent, false, false);
                                                         }
                                                     }
                                                     else
@@ -386,7 +386,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                                                         if (dr.IsWithinSqlDateRange())
                                                         {
-                                                            LoadCalendarData(dr, dr, true, IsGuestUnfilteredView());
+                                                            LoadCalendarData(dr, dr, true, false);
                                                         }
                                                     }
                                                 }
@@ -396,11 +396,8 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                                     {
                                                         // The past-days window is used only if the requested
                                                         // month is not later than the current UTC year and
-                                                        // month. The check compares year and month
-                                                        // separately, so a December of an earlier year with
-                                                        // a current month below 12 takes the whole-month
-                                                        // branch instead.
-                                                        if (dt.Year <= DateTime.UtcNow.Year && dt.Month <= DateTime.UtcNow.Month)
+                                                        // month.
+                                                        if (dt.Year < DateTime.UtcNow.Year || dt.Year == DateTime.UtcNow.Year && dt.Month <= DateTime.UtcNow.Month)
                                                         {
                                                             TimeSpan tsTotalDays = DateTime.Now - dr.GetStart();
                                                             DateTime newCalendarDate = dr.GetStart().AddDays(Convert.ToInt32(tsTotalDays.TotalDays) - 1);
@@ -485,7 +482,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                                                         if (dr.IsWithinSqlDateRange() && drTimeLapsedCurrentUpCommingEvent.IsWithinSqlDateRange())
                                                         {
-                                                            LoadCalendarData(dr, drTimeLapsedCurrentUpCommingEvent, false, IsGuestUnfilteredView());
+                                                            LoadCalendarData(dr, drTimeLapsedCurrentUpCommingEvent, false, false);
                                                         }
                                                     }
                                                     else
@@ -494,7 +491,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                                                         if (dr.IsWithinSqlDateRange())
                                                         {
-                                                            LoadCalendarData(dr, dr, true, IsGuestUnfilteredView());
+                                                            LoadCalendarData(dr, dr, true, false);
                                                         }
                                                     }
                                                 }
@@ -502,11 +499,11 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                                 {
                                                     if (GetCalendarSettings().PastEventsLimit == "days")
                                                     {
-                                                        if (dt.Year <= DateTime.UtcNow.Year && dt.Month <= DateTime.UtcNow.Month)
+                                                        if (dt.Year < DateTime.UtcNow.Year || dt.Year == DateTime.UtcNow.Year && dt.Month <= DateTime.UtcNow.Month)
                                                         {
                                                             // Unlike the other branches, this window starts from
-                                                            // UTC now minus PastEventsLimitDays, and the ranges
-                                                            // are never converted to UTC before loading.
+                                                            // UTC now minus PastEventsLimitDays.
+                                                            dr.ConvertToUtc(PortalSettings);
                                                             DateTime dtFirstValidDayOfCalendarMonth = DateTime.UtcNow;
                                                             CalendarDateRange drTimeLapsedPastdays = new CalendarDateRange(DateTime.SpecifyKind(dtFirstValidDayOfCalendarMonth.AddDays(-GetCalendarSettings().PastEventsLimitDays), DateTimeKind.Unspecified), dr.GetEnd());
                                                             if (dr.IsWithinSqlDateRange() && drTimeLapsedPastdays.IsWithinSqlDateRange())
@@ -516,6 +513,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                                         }
                                                         else
                                                         {
+                                                            dr.ConvertToUtc(PortalSettings);
                                                             if (dr.IsWithinSqlDateRange())
                                                             {
                                                                 LoadCalendarData(dr, dr, false, false);
@@ -524,6 +522,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                                     }
                                                     else
                                                     {
+                                                        dr.ConvertToUtc(PortalSettings);
                                                         if (dr.IsWithinSqlDateRange())
                                                         {
                                                             LoadCalendarData(dr, dr, false, false);

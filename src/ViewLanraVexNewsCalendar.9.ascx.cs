@@ -54,7 +54,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                     // for an option that is switched off.
                     return Globals.NavigateURL(tabId, "", "day=" + day.ToString(), ("mid=" + ModuleId), (GetCalendarSettings().AutoAddChildCategories ? "chld=1" : (GetCalendarSettings().ShowAllCategories ? "" : "ctin=1")),
                     (GetCalendarSettings().DisplayAllAuthors ? "" : "usin=1")
-                    , (GetCalendarSettings().HideUnlocalizedItems ? "&huli=1" : ""),
+                    , (GetCalendarSettings().HideUnlocalizedItems ? "huli=1" : ""),
                      (string.IsNullOrEmpty(GetArchiveMonthKey()) ? "" : GetArchiveMonthKey().Replace("&", "")),
                      (GetCalendarTitle()),
                      ("calendardisplayDate=" + year + "-" + month)
@@ -85,7 +85,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             }
             else
             {
-                return Globals.NavigateURL(tabId, "", "day=" + day.ToString(), ("mid=" + ModuleId), (GetCalendarSettings().AutoAddChildCategories ? "chld=1" : (GetCalendarSettings().ShowAllCategories ? "" : "ctin=1")), (GetCalendarSettings().DisplayAllAuthors ? "" : "usin=1"), (GetCalendarSettings().HideUnlocalizedItems ? "&huli=1" : ""), (string.IsNullOrEmpty(GetArchiveMonthKey()) ? "" : GetArchiveMonthKey().Replace("&","")), (GetCalendarTitle()), ("rpturl=" + calendarArticleId));
+                return Globals.NavigateURL(tabId, "", "day=" + day.ToString(), ("mid=" + ModuleId), (GetCalendarSettings().AutoAddChildCategories ? "chld=1" : (GetCalendarSettings().ShowAllCategories ? "" : "ctin=1")), (GetCalendarSettings().DisplayAllAuthors ? "" : "usin=1"), (GetCalendarSettings().HideUnlocalizedItems ? "huli=1" : ""), (string.IsNullOrEmpty(GetArchiveMonthKey()) ? "" : GetArchiveMonthKey().Replace("&","")), (GetCalendarTitle()), ("rpturl=" + calendarArticleId));
             }
         }
 

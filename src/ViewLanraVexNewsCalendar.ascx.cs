@@ -144,6 +144,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             SetCategoryCssClass(new CategoryCssClass());
             SetArticleCategoryCssClass(new ArticleCategoryCssClass());
             SetCalendarDays(new List<CalendarDay>());
+            SetCalendarArticles(new List<NewsDataController.CalendarArticle>());
             SetPageTitle(string.Empty);
             // The selected date and the visible month both start at the current UTC time, not
             // server local time. A day boundary can therefore differ from local time by the

@@ -42,13 +42,14 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             result.Append(string.IsNullOrEmpty(article.ArticleImage)
                                 ? ""
                                 : ("<a href=\"" + sharingInfoByPortal[article.PortalID].HomeDirectory + "/" + article.ArticleID + "?" + article.ArticleImage + "\" title=\"" + article.ArticleID + "\" class=\"jTip\">*</a>"));
+            result.Append("</span></div>\r\n");
             if (string.IsNullOrEmpty(rewriteurl) || rewriteurl == "#")
             {
                 result.Append("<div class=\"articleText\">" + article.Title + "</div>\r\n");
             }
             else
             {
-                result.Append("<div class=\"articleText" + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + article.Title + "</a></div>\r\n");
+                result.Append("<div class=\"articleText " + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + article.Title + "</a></div>\r\n");
             }
 
             result.Append("<div class=\"articleSummary\">" + (GetShowToolTip() ? StringHelpers.StringCut(StringHelpers.RemoveTokensFromArticle(HttpUtility.HtmlDecode(article.Summary)), summaryLength) : StringHelpers.RemoveTokensFromArticle(HttpUtility.HtmlDecode(article.Summary))) + "</div>\r\n");
@@ -59,7 +60,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             }
             else
             {
-                result.Append("<div class=\"articleReadMore" + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + _("ArticleRedMore") + "</a></div></div>\r\n");
+                result.Append("<div class=\"articleReadMore " + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + _("ArticleRedMore") + "</a></div></div>\r\n");
             }
 
             return result.ToString();
@@ -88,13 +89,14 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             result.Append(string.IsNullOrEmpty(upcomingEvent.ArticleImage)
                                 ? ""
                                 : ("<a href=\"" + sharingInfoByPortal[upcomingEvent.PortalID].HomeDirectory + "/" + upcomingEvent.ArticleID + "?" + upcomingEvent.ArticleImage + "\" title=\"" + upcomingEvent.ArticleID + "\" class=\"jTip\">*</a>"));
+            result.Append("</span></div>\r\n");
             if (string.IsNullOrEmpty(rewriteurl) || rewriteurl == "#")
             {
                 result.Append("<div class=\"articleText\">" + upcomingEvent.Title + "</div>\r\n");
             }
             else
             {
-                result.Append("<div class=\"articleText" + GetCategoryCssClass2().GetCategoryCssClass(upcomingEvent.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + upcomingEvent.DetailTarget + "\">" + upcomingEvent.Title + "</a></div>\r\n");
+                result.Append("<div class=\"articleText " + GetCategoryCssClass2().GetCategoryCssClass(upcomingEvent.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + upcomingEvent.DetailTarget + "\">" + upcomingEvent.Title + "</a></div>\r\n");
             }
 
             if (string.IsNullOrEmpty(upcomingEvent.CustomSummary))
@@ -123,7 +125,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             }
             else
             {
-                result.Append("<div class=\"articleReadMore" + GetCategoryCssClass2().GetCategoryCssClass(upcomingEvent.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + upcomingEvent.DetailTarget + "\">" + _("ArticleRedMore") + "</a></div></div>\r\n");
+                result.Append("<div class=\"articleReadMore " + GetCategoryCssClass2().GetCategoryCssClass(upcomingEvent.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + upcomingEvent.DetailTarget + "\">" + _("ArticleRedMore") + "</a></div></div>\r\n");
             }
 
             return result.ToString();
@@ -161,7 +163,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             }
             else
             {
-                return "<div class=\"alert-message block-message" + cssclass + "\"><div class=\"articleTitle" + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + "</a></div>" + jsdetail.ToString() + "</div>";
+                return "<div class=\"alert-message block-message" + cssclass + "\"><div class=\"articleTitle " + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + "</a></div>" + jsdetail.ToString() + "</div>";
             }
         }
 
@@ -198,7 +200,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             }
             else
             {
-                return "<div class=\"" + cssclass + "\"><div class=\"articleTitle" + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + "</a></div>" + jsdetail.ToString() + "</div>";
+                return "<div class=\"" + cssclass + "\"><div class=\"articleTitle " + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + "</a></div>" + jsdetail.ToString() + "</div>";
             }
         }
     }

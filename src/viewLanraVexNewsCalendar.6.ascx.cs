@@ -216,7 +216,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                     if (!String.IsNullOrEmpty(strCategoryCssClass))
                     {
-                        sbTooltipCss.Append(" " + strCategoryCssClass);
+                        sbTooltipCss.Append(" " + strCategoryCssClass + " ");
                     }
                 }
 
@@ -304,14 +304,16 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
             {
                 e.Cell.CssClass = iCalendarDay.CellCssClass;
 
+                // The today and selected classes are those of the renderer that filled the cache.
+                bool tooltip = GetCalendarSettings().IsTooltipEnabled, advanced = GetCalendarSettings().CalendarType != 1;
                 if (e.Day.Date == GetVisibleMonth().Date)
                 {
-                    e.Cell.CssClass += " " + "today";
+                    e.Cell.CssClass += " " + (advanced ? (tooltip ? "diCalendarToday" : "Today") : (tooltip ? "todaysCalendarCell" : "today"));
                 }
 
                 if (e.Day.Date == calDate.SelectedDate.Date)
                 {
-                    e.Cell.CssClass += " " + "selected";
+                    e.Cell.CssClass += " " + (advanced ? (tooltip ? "diCalendarSelectedDay" : "SelectedDayCell") : (tooltip ? "calendarCell_selected" : "selected"));
                 }
 
                 if (iCalendarDay.IsSelectable)

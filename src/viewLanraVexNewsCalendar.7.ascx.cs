@@ -276,7 +276,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         {
                             e.Cell.Text +=
                                 "<div class=\"LanraVexNewsToolTip\"><div class=\"LanraVexNewDayCalendarCell" +
-                                calendarCellCategories + "\"><p>Events and news for " +
+                                calendarCellCategories + "\"><p>Events and news for <a href=\"" +
                                 CreateDayListLink(e.Day.Date.Day, e.Day.Date.Month, e.Day.Date.Year, CalendarYear, CalendarMonth) +
                                 "\">" +
                                 e.Day.Date.ToShortDateString() + "</a> (" + calendarCellCategories +
@@ -309,11 +309,12 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                 // ************************
                 if (GetShowUpcomingEvents())
                 {
-                    // The date is stored as day/month/year with no zero padding. For example, day
-                    // 5 of month 3 becomes "5/3/" followed by the year.
+                    // The date is stored as day-month-year with no zero padding, the key
+                    // calDateCached_DayRender looks up. For example, day 5 of month 3 becomes
+                    // "5-3-" followed by the year.
                     var calDay = new CalendarDay
                     {
-                        CurrentDateTime = (e.Day.Date.Day + "/" + e.Day.Date.Month + "/" + e.Day.Date.Year),
+                        CurrentDateTime = (e.Day.Date.Day + "-" + e.Day.Date.Month + "-" + e.Day.Date.Year),
                         CellText = e.Cell.Text,
                         IsSelectable = e.Day.IsSelectable,
                         CellCssClass = calendarCellClass.ToString()

@@ -21,6 +21,8 @@ namespace CalendarTests
         private readonly Process server;
         private readonly string root;
         public string BaseUrl { get; }
+        /// <summary>The served site folder (the module's files are under DesktopModules/LanraVexNews/Calendar/).</summary>
+        public string SitePath => Path.Combine(root, "site");
 
         /// <summary>Today in the tests' portal (UTC), so dates can be written relative to it.</summary>
         public static DateTime Today => DateTime.UtcNow.Date;
