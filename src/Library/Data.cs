@@ -107,13 +107,11 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
     public class NewsDataController
     {
         private readonly PortalSettings portalSettings;
-        private readonly UserInfo user;
         private readonly bool reload;
 
         public NewsDataController(PortalSettings portalSettings, UserInfo user, bool reload)
         {
             this.portalSettings = portalSettings;
-            this.user = user;
             this.reload = reload;
         }
 

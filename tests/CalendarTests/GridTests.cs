@@ -24,7 +24,7 @@ namespace CalendarTests
 
         public GridSite() : base(
             Portal(string.Concat(Enumerable.Range(10, 8).Select(t => $@"<tab id=""{t}"" name=""GridTests""><module id=""{t + 90}"" title=""M{t + 90}"" definition=""Calendar"" /></tab>"))),
-            News($@"<!-- GridSite -->
+            News($@"
   {Cal(100, @"CalendarType=""1""")}
   {Cal(101, @"CalendarType=""1"" IsTooltipEnabled=""true""")}
   {Cal(102, @"CalendarType=""1"" IsTooltipEnabled=""true""", "<CalendarTooltipDetails>&lt;b&gt;[-article:title-]&lt;/b&gt;</CalendarTooltipDetails><CalendarTooltipListHeader>&lt;ul&gt;</CalendarTooltipListHeader><CalendarTooltipListRepeat>&lt;i&gt;[-article:title-]&lt;/i&gt;</CalendarTooltipListRepeat><CalendarTooltipListFooter>&lt;/ul&gt;</CalendarTooltipListFooter>")}
@@ -46,8 +46,7 @@ namespace CalendarTests
         /// <summary>Adds records to this site's served data (the data is read again when its file changes).</summary>
         public void AddRecords(string xml)
         {
-            var file = new DirectoryInfo(Path.GetTempPath()).GetDirectories("calendar-site-*").OrderByDescending(d => d.CreationTimeUtc)
-                .Select(d => Path.Combine(d.FullName, "site/App_Data/LanraVexNews.xml")).First(f => File.Exists(f) && File.ReadAllText(f).Contains("<!-- GridSite -->"));
+            var file = Path.Combine(SitePath, "App_Data/LanraVexNews.xml");
             File.WriteAllText(file, File.ReadAllText(file).Replace("</lanravexnews>", xml + "</lanravexnews>"));
         }
     }
