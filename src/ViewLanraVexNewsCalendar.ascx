@@ -9,7 +9,7 @@
                 <div id="divCalendarMonthSelect" runat="server" visible="false" class="calendarMonthSelect">
                     <asp:DropDownList ID="ddlCalendarMonthSelect" runat="server" AutoPostBack="true" OnSelectedIndexChanged="ddlCalendarMonthSelect_SelectedIndexChanged" />
                 </div>
-                <asp:Calendar ID="calDate" runat="server" CssClass="LanraVexNewsCalendar" OnUnload="calDate_Unload" />
+                <asp:Calendar ID="calDate" runat="server" CssClass="LanraVexNewsCalendar" ShowNextPrevMonth="false" OnUnload="calDate_Unload" />
             </asp:Panel>
         </ContentTemplate>
     </asp:UpdatePanel>
