@@ -108,6 +108,7 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
     {
         private readonly PortalSettings portalSettings;
         private readonly bool reload;
+        private Dictionary<int, XElement> categories;
 
         public NewsDataController(PortalSettings portalSettings, UserInfo user, bool reload)
         {
@@ -118,7 +119,7 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
         /// <summary>One record per event occurrence (or the event itself) and per article, in UTC.</summary>
         private class Item
         {
-            public XElement Node; public XElement Occurrence; public bool IsEvent;
+            public XElement Node; public XElement Occurrence; public bool IsEvent; public List<int> Categories;
             public DateTime Published, Start, End;
         }
 
@@ -136,14 +137,14 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
                 var ev = a.Element("event");
                 if (ev == null)
                 {
-                    yield return new Item { Node = a, Published = published, Start = published, End = published };
+                    yield return new Item { Node = a, Categories = cats, Published = published, Start = published, End = published };
                     continue;
                 }
                 var occurrences = a.Elements("occurrence").ToList();
                 if (occurrences.Count == 0)
-                    yield return new Item { Node = a, IsEvent = true, Published = published, Start = Utc(ev.Attribute("start")), End = Utc(ev.Attribute("end")) };
+                    yield return new Item { Node = a, Categories = cats, IsEvent = true, Published = published, Start = Utc(ev.Attribute("start")), End = Utc(ev.Attribute("end")) };
                 foreach (var o in occurrences)
-                    yield return new Item { Node = a, Occurrence = o, IsEvent = true, Published = published, Start = Utc(o.Attribute("start")), End = Utc(o.Attribute("end")) };
+                    yield return new Item { Node = a, Categories = cats, Occurrence = o, IsEvent = true, Published = published, Start = Utc(o.Attribute("start")), End = Utc(o.Attribute("end")) };
             }
         }
 
@@ -155,8 +156,8 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
         {
             var a = i.Node;
             var ev = a.Element("event");
-            var categories = NewsDataStore.Load().Elements("category").ToDictionary(c => (int)c.Attribute("id"));
-            var ids = ((string)a.Attribute("categories") ?? "").Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).Where(categories.ContainsKey).ToList();
+            var categories = this.categories ?? (this.categories = NewsDataStore.Load(reload).Elements("category").ToDictionary(c => (int)c.Attribute("id")));
+            var ids = i.Categories.Where(categories.ContainsKey).ToList();
             m.ArticleID = (int)a.Attribute("id");
             m.RecurringID = (int?)i.Occurrence?.Attribute("id");
             m.UserID = (int?)a.Attribute("author") ?? -1;
