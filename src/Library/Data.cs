@@ -186,15 +186,18 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
 
         /// <summary>
         /// Articles published within [start, end] and events overlapping it (UTC). Events that
-        /// ended before start2 are cut off (the past-events limit); end2 closes that window.
+        /// ended before the past-events cut are left out: end2 when the second range ends before
+        /// the first one (PastEventsLimit "current" in the present month: ended before now),
+        /// else start2 ("days", or no cut when both ranges are the same).
         /// Unpublished items (publish date still to come) are included only when asked for.
         /// </summary>
         public List<CalendarArticle> GetCalendarData(CalendarSettings settings, DateTime start, DateTime end, DateTime start2, DateTime end2,
             int categoryId, int authorId, bool unpublished, int? selectedCategoryId)
         {
             var activeFrom = Local(DateTime.UtcNow).Date.AddDays(-settings.PastEventsLimitDays);
+            var cut = end2 < end ? end2 : start2;
             return Items(categoryId, authorId, selectedCategoryId, unpublished)
-                .Where(i => i.IsEvent ? i.Start <= end && i.End >= start && i.End >= start2 : i.Published >= start && i.Published <= end)
+                .Where(i => i.IsEvent ? i.Start <= end && i.End >= start && i.End >= cut : i.Published >= start && i.Published <= end)
                 .Select(i =>
                 {
                     var c = Fill(new CalendarArticle(), i);

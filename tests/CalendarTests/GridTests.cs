@@ -15,7 +15,8 @@ namespace CalendarTests
         public static readonly DateTime Month = new DateTime(Today.Year, Today.Month, 1).AddMonths(2);
 
         // Tab n holds module 90 + n: 10 plain, 11 tooltip, 12 tooltip templates, 13 advanced, 14 advanced tooltip,
-        // 15 plain with the month picker, 16 tooltip with PastEventsLimit current, 17 plain with 3 past days.
+        // 15 plain with the month picker, 16 tooltip with PastEventsLimit current, 17 plain with 3 past days,
+        // 18 plain with PastEventsLimit current.
         private static string Cal(int mid, string attrs, string inner = "") =>
             $@"<calendar module=""{mid}"" portal=""0"" ShowCalendarArchive=""true"" ShowEventsInCalendar=""true"" ShowArticlesInCalendar=""true"" DetailsModule=""90--901"" FirstDayOfTheWeek=""Monday"" {attrs}>{inner}</calendar>";
 
@@ -23,7 +24,7 @@ namespace CalendarTests
             $@"<article id=""{id}"" portal=""0"" author=""1"" published=""{D(Today.AddDays(-30))}"" title=""{title}"" categories=""{cat}"" linkTab=""90"" linkModule=""901""><event start=""{D(start)}"" end=""{D(end)}"" /></article>";
 
         public GridSite() : base(
-            Portal(string.Concat(Enumerable.Range(10, 8).Select(t => $@"<tab id=""{t}"" name=""GridTests""><module id=""{t + 90}"" title=""M{t + 90}"" definition=""Calendar"" /></tab>"))),
+            Portal(string.Concat(Enumerable.Range(10, 9).Select(t => $@"<tab id=""{t}"" name=""GridTests""><module id=""{t + 90}"" title=""M{t + 90}"" definition=""Calendar"" /></tab>"))),
             News($@"
   {Cal(100, @"CalendarType=""1""")}
   {Cal(101, @"CalendarType=""1"" IsTooltipEnabled=""true""")}
@@ -33,6 +34,7 @@ namespace CalendarTests
   {Cal(105, @"CalendarType=""1"" DisplayCalendarMonthSelect=""true""")}
   {Cal(106, @"CalendarType=""1"" IsTooltipEnabled=""true"" PastEventsLimit=""current""")}
   {Cal(107, @"CalendarType=""1"" PastEventsLimit=""days"" PastEventsLimitDays=""3""")}
+  {Cal(108, @"CalendarType=""1"" PastEventsLimit=""current""")}
   <article id=""1"" portal=""0"" author=""1"" published=""{D(Today.AddDays(-1))}"" title=""Match"" categories=""1"" linkTab=""90"" linkModule=""901"">
     <event start=""{D(Month.AddDays(4).AddHours(10))}"" end=""{D(Month.AddDays(4).AddHours(12))}"" />
   </article>
@@ -41,6 +43,7 @@ namespace CalendarTests
   {Event(4, "Eve", 1, Month.AddDays(-1).AddHours(10), Month.AddDays(-1).AddHours(11))}
   {Event(5, "Old", 2, Today.AddDays(-5).AddHours(10), Today.AddDays(-5).AddHours(11))}
   {Event(6, "Recent", 2, Today.AddDays(-1).AddHours(10), Today.AddDays(-1).AddHours(11))}
+  {Event(8, "Soon", 2, Today.AddDays(1).AddHours(10), Today.AddDays(1).AddHours(11))}
   {Event(7, "LastYear", 2, new DateTime(Today.Year - 1, 12, 10, 10, 0, 0), new DateTime(Today.Year - 1, 12, 10, 11, 0, 0))}")) { }
 
         /// <summary>Adds records to this site's served data (the data is read again when its file changes).</summary>
@@ -198,6 +201,18 @@ namespace CalendarTests
             // A December of last year is before the current month: the past-days window applies too.
             Assert.Null(Cell(await site.Get($"Default.aspx?tabid=17&d=12-{Site.Today.Year - 1}"), new DateTime(Site.Today.Year - 1, 12, 10)).Html);
             Assert.NotNull(Cell(await site.Get($"Default.aspx?tabid=10&d=12-{Site.Today.Year - 1}"), new DateTime(Site.Today.Year - 1, 12, 10)).Html);
+            Assert.Equal("", site.Log);
+        }
+
+        [Fact]
+        public async Task PlainGridWithPastEventsLimitCurrentLinksNoEndedEvent()
+        {
+            foreach (var query in new[] { "", $"&d={Site.Today.Month}-{Site.Today.Year}" })
+            {
+                var html = await site.Get("Default.aspx?tabid=18" + query);
+                Assert.Null(Cell(html, Site.Today.AddDays(-1)).Html);
+                Assert.NotNull(Cell(html, Site.Today.AddDays(1)).Html);
+            }
             Assert.Equal("", site.Log);
         }
 
