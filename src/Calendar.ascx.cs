@@ -51,7 +51,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                     if (GetCalendarSettings().ShowEventsBypublishDate)
                     {
-                        // Events placed by publish date match on PublishedDate, not on their
+                        // Events placed by publish date match on PublishDate, not on their
                         // occurrence dates.
                         lstEventsByDate = GetCalendarArticles().Where(x => x.PublishDate.Date == e.Day.Date && x.EventArticle).ToList();
 

@@ -13,38 +13,74 @@ namespace EvriRen.Modules.LanraVexNews
 {
     public static class StringHelpers
     {
-        /// <summary>True when the text is a whole number within SQL's int range.</summary>
-        public static bool ConvertToIntSql(string value, out int result) =>
-            int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result);
+        /// <summary>
+        /// True when the text is a whole number within SQL's int range.
+        /// </summary>
+        public static bool ConvertToIntSql(string value, out int result)
+        {
+            return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result);
+        }
 
-        /// <summary>Keeps letters, digits, '-' and '_'; other characters become '_'.</summary>
-        public static string CleanCssClassName(string name) => Regex.Replace(name ?? "", @"[^A-Za-z0-9_\-]", "_");
+        /// <summary>
+        /// Keeps letters, digits, '-' and '_'; other characters become '_'.
+        /// </summary>
+        public static string CleanCssClassName(string name)
+        {
+            return Regex.Replace(name ?? "", @"[^A-Za-z0-9_\-]", "_");
+        }
 
-        /// <summary>Replaces each [RESX:Key] with the key's text from the resource file.</summary>
-        public static void TemplateReplaceStaticLocalizations(ref string template, string localResourceFile) =>
+        /// <summary>
+        /// Replaces each [RESX:Key] with the key's text from the resource file.
+        /// </summary>
+        public static void TemplateReplaceStaticLocalizations(ref string template, string localResourceFile)
+        {
             template = Regex.Replace(template, @"\[RESX:([^\]]+)\]", m => Localization.GetString(m.Groups[1].Value, localResourceFile) ?? "");
+        }
 
-        public static string EscapeJavaScriptString(string value) => HttpUtility.JavaScriptStringEncode(value ?? "");
+        public static string EscapeJavaScriptString(string value)
+        {
+            return HttpUtility.JavaScriptStringEncode(value ?? "");
+        }
 
-        /// <summary>The text cut at a word boundary to at most maxLength characters, with "..." when cut.</summary>
+        /// <summary>
+        /// The text cut at a word boundary to at most maxLength characters, with "..." when cut.
+        /// </summary>
         public static string StringCut(string text, int maxLength)
         {
-            if (string.IsNullOrEmpty(text) || maxLength <= 0 || text.Length <= maxLength) return text;
+            // Text that already fits, or no limit, is returned as it is.
+            if (string.IsNullOrEmpty(text) || maxLength <= 0 || text.Length <= maxLength)
+            {
+                return text;
+            }
+            // The cut goes back to the last space when there is one.
             var cut = text.Substring(0, maxLength);
             var space = cut.LastIndexOf(' ');
             return (space > 0 ? cut.Substring(0, space) : cut) + "...";
         }
 
-        /// <summary>Removes the article's own tokens, written as {{name}} or {{name:value}}.</summary>
-        public static string RemoveTokensFromArticle(string text) => Regex.Replace(text ?? "", @"\{\{[^{}]*\}\}", "");
+        /// <summary>
+        /// Removes the article's own tokens, written as {{name}} or {{name:value}}.
+        /// </summary>
+        public static string RemoveTokensFromArticle(string text)
+        {
+            return Regex.Replace(text ?? "", @"\{\{[^{}]*\}\}", "");
+        }
 
-        /// <summary>The locations of map data: entries separated by ';', each "address|lat|lng"; the address is kept.</summary>
-        public static List<string> Getlocation(string mapData) =>
-            (mapData ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split('|')[0].Trim()).Where(l => l.Length > 0).ToList();
+        /// <summary>
+        /// The locations of map data: entries separated by ';', each "address|lat|lng"; the address is kept.
+        /// </summary>
+        public static List<string> Getlocation(string mapData)
+        {
+            return (mapData ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split('|')[0].Trim()).Where(l => l.Length > 0).ToList();
+        }
 
-        /// <summary>Replaces each startToken + format + endToken with the date in that format.</summary>
-        public static void ReplaceTokenWithDateFormat(string startToken, string endToken, ref string html, DateTime date) =>
+        /// <summary>
+        /// Replaces each startToken + format + endToken with the date in that format.
+        /// </summary>
+        public static void ReplaceTokenWithDateFormat(string startToken, string endToken, ref string html, DateTime date)
+        {
             html = Regex.Replace(html, Regex.Escape(startToken) + "(.*?)" + Regex.Escape(endToken), m => date.ToString(m.Groups[1].Value));
+        }
     }
 }
 
@@ -52,11 +88,17 @@ namespace EvriRen.Modules.LanraVexNews.FrameworkHelpers
 {
     public static class LocalizationHelper
     {
-        /// <summary>The resource file under the module's folder, or under the custom folder when one is set.</summary>
-        public static string GetResxFile(string file, string customFolder) =>
-            string.IsNullOrEmpty(customFolder)
-                ? "~/DesktopModules/LanraVexNews/" + file
-                : "~/DesktopModules/LanraVexNews/" + customFolder.Trim('/') + "/" + file;
+        /// <summary>
+        /// The resource file under the module's folder, or under the custom folder when one is set.
+        /// </summary>
+        public static string GetResxFile(string file, string customFolder)
+        {
+            if (string.IsNullOrEmpty(customFolder))
+            {
+                return "~/DesktopModules/LanraVexNews/" + file;
+            }
+            return "~/DesktopModules/LanraVexNews/" + customFolder.Trim('/') + "/" + file;
+        }
     }
 }
 
@@ -70,10 +112,20 @@ namespace EvriRen.Modules.LanraVexNews.Common.View
         /// </summary>
         public static string GetSocialQueryString(HttpRequest request, out int categoryId, out int authorId)
         {
-            categoryId = 0; authorId = 0;
-            if (StringHelpers.ConvertToIntSql(request.QueryString["userid"], out authorId) && authorId > 0) return "userid=" + authorId;
+            categoryId = 0;
             authorId = 0;
-            if (StringHelpers.ConvertToIntSql(request.QueryString["groupid"], out categoryId) && categoryId > 0) return "groupid=" + categoryId;
+            // A positive userid makes it a profile page.
+            if (StringHelpers.ConvertToIntSql(request.QueryString["userid"], out authorId) && authorId > 0)
+            {
+                return "userid=" + authorId;
+            }
+            authorId = 0;
+            // Otherwise a positive groupid makes it a group page.
+            if (StringHelpers.ConvertToIntSql(request.QueryString["groupid"], out categoryId) && categoryId > 0)
+            {
+                return "groupid=" + categoryId;
+            }
+            // Neither: not a social page.
             categoryId = 0;
             return string.Empty;
         }
@@ -88,20 +140,36 @@ namespace EvriRen.Modules.LanraVexNews.Common.View
 
 namespace EvriRen.Modules.LanraVexNews.Categories
 {
-    /// <summary>The CSS classes of an item's categories (the attribute Lookup(794) of each).</summary>
+    /// <summary>
+    /// The CSS classes of an item's categories (the attribute Lookup(794) of each).
+    /// </summary>
     public class CategoryCssClass
     {
-        public string GetCategoryCssClass(XElement categories) =>
-            categories == null ? "" : string.Join(" ", categories.Elements().Select(c => StringHelpers.CleanCssClassName((string)c.Attribute(Lookup(794)))).Where(c => c.Length > 0));
+        public string GetCategoryCssClass(XElement categories)
+        {
+            if (categories == null)
+            {
+                return "";
+            }
+            return string.Join(" ", categories.Elements().Select(c => StringHelpers.CleanCssClassName((string)c.Attribute(Lookup(794)))).Where(c => c.Length > 0));
+        }
     }
 
-    /// <summary>The article classes of categories, and the cell classes the calendar registers by category name.</summary>
+    /// <summary>
+    /// The article classes of categories, and the cell classes the calendar registers by category name.
+    /// </summary>
     public class ArticleCategoryCssClass
     {
         public Dictionary<string, string> diCategoryCssClassName = new Dictionary<string, string>();
 
-        public string GetArticleCategoryCssClass(XElement categories) =>
-            categories == null ? "" : string.Join(" ", categories.Elements().Select(c => StringHelpers.CleanCssClassName((string)c.Attribute(Lookup(794)))).Where(c => c.Length > 0).Select(c => "article_" + c));
+        public string GetArticleCategoryCssClass(XElement categories)
+        {
+            if (categories == null)
+            {
+                return "";
+            }
+            return string.Join(" ", categories.Elements().Select(c => StringHelpers.CleanCssClassName((string)c.Attribute(Lookup(794)))).Where(c => c.Length > 0).Select(c => "article_" + c));
+        }
     }
 }
 
@@ -109,9 +177,13 @@ namespace EvriRen.Modules.LanraVexNews.LinkManager
 {
     public static class UrlResolve
     {
-        /// <summary>The page of a module control: the control is the key's first part, for example "ArticleAddNewLink".</summary>
-        public static string GetUrl(int tabId, int moduleId, string key, bool withModuleId, List<string> parameters) =>
-            Globals.NavigateURL(tabId, key.Split('.')[0], new[] { withModuleId ? "mid=" + moduleId : "" }.Concat(parameters).ToArray());
+        /// <summary>
+        /// The page of a module control: the control is the key's first part, for example "ArticleAddNewLink".
+        /// </summary>
+        public static string GetUrl(int tabId, int moduleId, string key, bool withModuleId, List<string> parameters)
+        {
+            return Globals.NavigateURL(tabId, key.Split('.')[0], new[] { withModuleId ? "mid=" + moduleId : "" }.Concat(parameters).ToArray());
+        }
     }
 }
 
@@ -125,11 +197,20 @@ namespace EvriRen.Modules.LanraVexNews.Events
 
     public static class EventsDataDB
     {
-        /// <summary>The own summary of one occurrence of a recurring event; never null.</summary>
+        /// <summary>
+        /// The own summary of one occurrence of a recurring event; never null.
+        /// </summary>
         public static RecurringEventSummary GetRecurringEventSummary(int articleId, int recurringId, string locale)
         {
-            var summary = (string)Controllers.NewsDataStore.Load().Elements("article").Where(a => (int)a.Attribute("id") == articleId)
-                .Elements("occurrence").FirstOrDefault(o => (int)o.Attribute("id") == recurringId)?.Attribute("summary");
+            // The occurrence of that article, or null when there is none.
+            var occurrence = Controllers.NewsDataStore.Load().Elements("article").Where(a => (int)a.Attribute("id") == articleId)
+                .Elements("occurrence").FirstOrDefault(o => (int)o.Attribute("id") == recurringId);
+            // Its summary attribute, or null when the occurrence or the attribute is missing.
+            string summary = null;
+            if (occurrence != null)
+            {
+                summary = (string)occurrence.Attribute("summary");
+            }
             return new RecurringEventSummary { Exists = !string.IsNullOrEmpty(summary), Summary = summary ?? "" };
         }
     }

@@ -10,9 +10,16 @@ using EvriRen.Modules.LanraVexNews.Library.Core.Permissions;
 
 namespace EvriRen.Modules.LanraVexNews.Library.Core
 {
-    public enum Visibility { No, UserOnly, NoUser }
+    public enum Visibility
+    {
+        No,
+        UserOnly,
+        NoUser
+    }
 
-    /// <summary>The templates of a calendar module, kept with its settings.</summary>
+    /// <summary>
+    /// The templates of a calendar module, kept with its settings.
+    /// </summary>
     public class CalendarTemplateInfo
     {
         public string CalendarTooltipDetailsHtml { get; set; } = "";
@@ -29,21 +36,27 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
     {
         public string SelectedViews { get; set; } = "month";
         public string DefaultView { get; set; } = "month";
-        /// <summary>"auto", "height" (HeightValue pixels) or a keyword passed on, such as "parent".</summary>
+        /// <summary>
+        /// "auto", "height" (HeightValue pixels) or a keyword passed on, such as "parent".
+        /// </summary>
         public string HeightType { get; set; } = "auto";
         public int HeightValue { get; set; } = 600;
         public string AspectRatio { get; set; } = "1.35";
         public bool WeekNumbers { get; set; }
     }
 
-    /// <summary>What the tooltip templates may show: how long titles and summaries get.</summary>
+    /// <summary>
+    /// What the tooltip templates may show: how long titles and summaries get.
+    /// </summary>
     public class TokenAnalizerOptions
     {
         public int TitleLength { get; set; }
         public int SummaryLength { get; set; }
     }
 
-    /// <summary>One calendar module's settings; each attribute of its record sets the property of that name.</summary>
+    /// <summary>
+    /// One calendar module's settings; each attribute of its record sets the property of that name.
+    /// </summary>
     public class CalendarSettings
     {
         public int CalendarType { get; set; } = 1;
@@ -62,7 +75,9 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
         public string MonthlyArchiveModule { get; set; } = "";
         public string OpenEventDetails { get; set; } = "";
         public string FirstDayOfTheWeek { get; set; } = "Default";
-        /// <summary>"All", "current" (events that ended are cut) or "days" (cut PastEventsLimitDays back).</summary>
+        /// <summary>
+        /// "All", "current" (events that ended are cut) or "days" (cut PastEventsLimitDays back).
+        /// </summary>
         public string PastEventsLimit { get; set; } = "All";
         public int PastEventsLimitDays { get; set; }
         public int NumOfItemsInCell { get; set; }
@@ -89,7 +104,9 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
         public bool ArchiveOnlyArticles { get; set; }
         public bool ArchiveOnlyEvents { get; set; }
         public int ArchiveTypeOfView { get; set; }
-        /// <summary>0 collapsed, 1 all years open, 2 the first year open.</summary>
+        /// <summary>
+        /// 0 collapsed, 1 all years open, 2 the first year open.
+        /// </summary>
         public int ArchiveExpandMode { get; set; }
         public string ArchiveTemplate { get; set; } = "";
         public string ArchiveTemplateGroup { get; set; } = "";
@@ -99,10 +116,22 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
         public CalendarTemplateInfo TemplateInfo { get; set; }
         internal XElement Record { get; set; }
 
-        /// <summary>Reads the templates of the record's child elements; a template exists when it is not empty.</summary>
+        /// <summary>
+        /// Reads the templates of the record's child elements; a template exists when it is not empty.
+        /// </summary>
         public void TemplateInfo_Init()
         {
-            Func<string, string> t = name => (string)Record?.Element(name) ?? "";
+            // A template is the text of the record's child element of that name, or empty
+            Func<string, string> t = name =>
+            {
+                if (Record == null)
+                {
+                    return "";
+                }
+                return (string)Record.Element(name) ?? "";
+            };
+
+            // The templates themselves
             TemplateInfo = new CalendarTemplateInfo
             {
                 CalendarTooltipDetailsHtml = t("CalendarTooltipDetails"),
@@ -111,40 +140,69 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
                 CalendarTooltipListFooterHtml = t("CalendarTooltipListFooter"),
                 UpcomingEventsTooltipDetailsHtml = t("UpcomingEventsTooltipDetails")
             };
+
+            // Which of them exist
             TemplateInfo.CalendarTooltipDetailsTemplateExists = TemplateInfo.CalendarTooltipDetailsHtml.Length > 0;
             TemplateInfo.CalendarTooltipListTemplateExists = TemplateInfo.CalendarTooltipListRepeatHtml.Length > 0;
             TemplateInfo.UpcomingEventsTooltipTemplateExists = TemplateInfo.UpcomingEventsTooltipDetailsHtml.Length > 0;
         }
 
-        public TokenAnalizerOptions CalendarTooltipTokenAnalizerOptions() => new TokenAnalizerOptions { TitleLength = TitleLenght, SummaryLength = CalendarTooltipSummaryLenght };
+        public TokenAnalizerOptions CalendarTooltipTokenAnalizerOptions()
+        {
+            return new TokenAnalizerOptions { TitleLength = TitleLenght, SummaryLength = CalendarTooltipSummaryLenght };
+        }
 
-        public TokenAnalizerOptions UpcomingEventsTokenAnalizerOptions() => new TokenAnalizerOptions { TitleLength = TitleLenght, SummaryLength = UpcomingEventsTTSummaryLenght };
+        public TokenAnalizerOptions UpcomingEventsTokenAnalizerOptions()
+        {
+            return new TokenAnalizerOptions { TitleLength = TitleLenght, SummaryLength = UpcomingEventsTTSummaryLenght };
+        }
     }
 
     public class CalendarController
     {
-        /// <summary>The settings of a calendar module, or null when it has none.</summary>
+        /// <summary>
+        /// The settings of a calendar module, or null when it has none.
+        /// </summary>
         public CalendarSettings GetSettings(int portalId, int moduleId)
         {
+            // The module's record; a record without a portal belongs to any portal
             var record = NewsDataStore.Load().Elements("calendar").FirstOrDefault(c => (int)c.Attribute("module") == moduleId && ((int?)c.Attribute("portal") ?? portalId) == portalId);
-            if (record == null) return null;
+            if (record == null)
+            {
+                return null;
+            }
             var settings = new CalendarSettings { Record = record };
+
+            // Each attribute of the record sets the setting of that name
             foreach (var a in record.Attributes())
+            {
                 Set(settings, a);
+            }
+
+            // The attributes of the FullCalendarSettings child set the full calendar's settings
             foreach (var a in record.Elements("FullCalendarSettings").Attributes())
+            {
                 Set(settings.FullCalendarSettings, a);
+            }
             return settings;
         }
 
         private static void Set(object target, XAttribute a)
         {
+            // An attribute without a writable property of its name is left out
             var p = target.GetType().GetProperty(a.Name.LocalName, BindingFlags.Public | BindingFlags.Instance);
-            if (p == null || !p.CanWrite) return;
+            if (p == null || !p.CanWrite)
+            {
+                return;
+            }
+            // Enums are parsed by name, ignoring case; other values are converted invariantly
             p.SetValue(target, p.PropertyType.IsEnum ? Enum.Parse(p.PropertyType, a.Value, true) : Convert.ChangeType(a.Value, p.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 
-    /// <summary>Reads the news portal and news module settings of the records.</summary>
+    /// <summary>
+    /// Reads the news portal and news module settings of the records.
+    /// </summary>
     public class SettingsController
     {
         public NewsPortalSettings GetPortalSettings(int portalId)
@@ -153,13 +211,14 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
             return p == null ? null : new NewsPortalSettings { PortalId = portalId, UseFriendlyUrls = (bool?)p.Attribute("friendlyUrls") ?? false };
         }
 
-        /// <summary>The settings of a news module of that portal, or null.</summary>
+        /// <summary>
+        /// The settings of a news module of that portal, or null.
+        /// </summary>
         public NewsModuleSettings GetModuleSettings(NewsPortalSettings portalSettings, int moduleId)
         {
             var m = portalSettings == null ? null : NewsDataStore.Load().Elements("news").FirstOrDefault(x => (int)x.Attribute("module") == moduleId && (int)x.Attribute("portal") == portalSettings.PortalId);
             return m == null ? null : new NewsModuleSettings
             {
-                ModuleId = moduleId,
                 EnableWebpImages = (bool?)m.Attribute("webp") ?? false,
                 CategoryInArticleLink = (bool?)m.Attribute("categoryInLink") ?? false,
                 CustomResxFolder = (string)m.Attribute("resxFolder") ?? ""
@@ -169,9 +228,13 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
 
     public class PermissionsController
     {
-        /// <summary>Administrators and super users may edit the news module's articles.</summary>
-        public ArticlePermissions GetPermissions(PortalSettings portalSettings, UserInfo user, NewsModuleSettings moduleSettings) =>
-            new ArticlePermissions { CanEdit = user.IsSuperUser || user.IsInRole(portalSettings.AdministratorRoleName) };
+        /// <summary>
+        /// Administrators and super users may edit the news module's articles.
+        /// </summary>
+        public ArticlePermissions GetPermissions(PortalSettings portalSettings, UserInfo user, NewsModuleSettings moduleSettings)
+        {
+            return new ArticlePermissions { CanEdit = user.IsSuperUser || user.IsInRole(portalSettings.AdministratorRoleName) };
+        }
     }
 }
 
@@ -185,7 +248,6 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core.BLL
 
     public class NewsModuleSettings
     {
-        public int ModuleId { get; set; }
         public bool EnableWebpImages { get; set; }
         public bool CategoryInArticleLink { get; set; }
         public string CustomResxFolder { get; set; }

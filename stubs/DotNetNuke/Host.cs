@@ -12,7 +12,6 @@ using System.Web;
 using System.Web.Caching;
 using System.Web.UI;
 using System.Xml.Linq;
-using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Modules.Actions;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
@@ -21,21 +20,36 @@ using DotNetNuke.Security;
 
 namespace ASP
 {
-    /// <summary>The application class ASP.NET generates from the host's Global.asax.</summary>
-    public class global_asax : HttpApplication { }
+    /// <summary>
+    /// The application class ASP.NET generates from the host's Global.asax.
+    /// </summary>
+    public class global_asax : HttpApplication
+    {
+    }
 }
 
 namespace DotNetNuke.Common
 {
     public static class Globals
     {
-        public static string ApplicationPath => (HttpRuntime.AppDomainAppVirtualPath ?? "/").TrimEnd('/');
+        public static string ApplicationPath
+        {
+            get
+            {
+                return (HttpRuntime.AppDomainAppVirtualPath ?? "/").TrimEnd('/');
+            }
+        }
 
-        /// <summary>The page of a tab, with each non-empty "key=value" parameter added to its query.</summary>
+        /// <summary>
+        /// The page of a tab, with each non-empty "key=value" parameter added to its query.
+        /// </summary>
         public static string NavigateURL(int tabId, string controlKey, params string[] additionalParameters)
         {
             var parts = new List<string> { "tabid=" + tabId };
-            if (!string.IsNullOrEmpty(controlKey)) parts.Add("ctl=" + controlKey);
+            if (!string.IsNullOrEmpty(controlKey))
+            {
+                parts.Add("ctl=" + controlKey);
+            }
             parts.AddRange(additionalParameters.Where(p => !string.IsNullOrEmpty(p)));
             return ApplicationPath + "/Default.aspx?" + string.Join("&", parts);
         }
@@ -46,27 +60,39 @@ namespace DotNetNuke.Common.Utilities
 {
     public static class DataCache
     {
-        public static object GetCache(string key) => HttpRuntime.Cache.Get(key);
+        public static object GetCache(string key)
+        {
+            return HttpRuntime.Cache.Get(key);
+        }
 
-        /// <summary>Stores a value for 20 minutes; a null value removes the entry.</summary>
+        /// <summary>
+        /// Stores a value for 20 minutes; a null value removes the entry.
+        /// </summary>
         public static void SetCache(string key, object value)
         {
-            if (value == null) HttpRuntime.Cache.Remove(key);
-            else HttpRuntime.Cache.Insert(key, value, null, DateTime.UtcNow.AddMinutes(20), Cache.NoSlidingExpiration);
+            if (value == null)
+            {
+                HttpRuntime.Cache.Remove(key);
+            }
+            else
+            {
+                HttpRuntime.Cache.Insert(key, value, null, DateTime.UtcNow.AddMinutes(20), Cache.NoSlidingExpiration);
+            }
         }
     }
 }
 
 namespace DotNetNuke.Entities.Portals
 {
-    /// <summary>The portal of the site file, read once per request.</summary>
+    /// <summary>
+    /// The portal of the site file, read once per request.
+    /// </summary>
     public class PortalSettings
     {
         public int PortalId { get; set; }
         public TimeZoneInfo TimeZone { get; set; }
         public string DefaultLanguage { get; set; }
         public string AdministratorRoleName { get; set; }
-        public string HomeDirectory { get; set; }
         internal XElement Data { get; set; }
 
         public static PortalSettings Current
@@ -74,8 +100,16 @@ namespace DotNetNuke.Entities.Portals
             get
             {
                 var ctx = HttpContext.Current;
+
+                // The portal is kept in the request items, so the site file is read only once
+                // per request.
                 var ps = ctx.Items["PortalSettings"] as PortalSettings;
-                if (ps != null) return ps;
+                if (ps != null)
+                {
+                    return ps;
+                }
+
+                // Read the site file; missing optional attributes fall back to their defaults.
                 var root = XDocument.Load(ctx.Server.MapPath("~/App_Data/Portal.xml")).Root;
                 ps = new PortalSettings
                 {
@@ -83,8 +117,7 @@ namespace DotNetNuke.Entities.Portals
                     PortalId = (int)root.Attribute("id"),
                     TimeZone = TimeZoneInfo.FindSystemTimeZoneById((string)root.Attribute("timeZone") ?? "UTC"),
                     DefaultLanguage = (string)root.Attribute("defaultLanguage") ?? "en-US",
-                    AdministratorRoleName = (string)root.Attribute("administratorRole") ?? "Administrators",
-                    HomeDirectory = DotNetNuke.Common.Globals.ApplicationPath + ((string)root.Attribute("homeDirectory") ?? "/Portals/" + (int)root.Attribute("id"))
+                    AdministratorRoleName = (string)root.Attribute("administratorRole") ?? "Administrators"
                 };
                 ctx.Items["PortalSettings"] = ps;
                 return ps;
@@ -95,7 +128,9 @@ namespace DotNetNuke.Entities.Portals
 
 namespace DotNetNuke.Entities.Users
 {
-    /// <summary>A user of the site file; the request names one by the cookie "dnnuser", else it is an anonymous visitor.</summary>
+    /// <summary>
+    /// A user of the site file; the request names one by the cookie "dnnuser", else it is an anonymous visitor.
+    /// </summary>
     public class UserInfo
     {
         public int UserID { get; set; } = -1;
@@ -103,16 +138,37 @@ namespace DotNetNuke.Entities.Users
         public bool IsSuperUser { get; set; }
         public string[] Roles { get; set; } = new string[0];
 
-        public bool IsInRole(string role) => Roles.Contains(role, StringComparer.OrdinalIgnoreCase);
+        public bool IsInRole(string role)
+        {
+            return Roles.Contains(role, StringComparer.OrdinalIgnoreCase);
+        }
 
         public static UserInfo Current
         {
             get
             {
                 var ctx = HttpContext.Current;
-                var name = ctx.Request.Cookies["dnnuser"]?.Value;
-                var node = string.IsNullOrEmpty(name) ? null : PortalSettings.Current.Data.Elements("user").FirstOrDefault(u => (string)u.Attribute("name") == name);
-                if (node == null) return new UserInfo();
+
+                // The user name comes from the "dnnuser" cookie, when the request has one.
+                string name = null;
+                var cookie = ctx.Request.Cookies["dnnuser"];
+                if (cookie != null)
+                {
+                    name = cookie.Value;
+                }
+
+                // Look the name up among the users of the site file.
+                XElement node = null;
+                if (!string.IsNullOrEmpty(name))
+                {
+                    node = PortalSettings.Current.Data.Elements("user").FirstOrDefault(u => (string)u.Attribute("name") == name);
+                }
+
+                // An unknown or missing name gives an anonymous visitor.
+                if (node == null)
+                {
+                    return new UserInfo();
+                }
                 return new UserInfo
                 {
                     UserID = (int)node.Attribute("id"),
@@ -130,7 +186,6 @@ namespace DotNetNuke.Entities.Tabs
     public class TabInfo
     {
         public int TabID { get; set; }
-        public string TabName { get; set; }
     }
 
     public class TabController
@@ -138,7 +193,11 @@ namespace DotNetNuke.Entities.Tabs
         public TabInfo GetTab(int tabId, int portalId, bool ignoreCache)
         {
             var node = PortalSettings.Current.Data.Elements("tab").FirstOrDefault(t => (int)t.Attribute("id") == tabId);
-            return node == null ? null : new TabInfo { TabID = tabId, TabName = (string)node.Attribute("name") };
+            if (node == null)
+            {
+                return null;
+            }
+            return new TabInfo { TabID = tabId };
         }
     }
 }
@@ -153,21 +212,35 @@ namespace DotNetNuke.Entities.Modules
         public int TabID { get; set; }
         public int PortalID { get; set; }
         public string ModuleTitle { get; set; }
-        /// <summary>The module definition, for example "Calendar" or "CalendarEventDetails".</summary>
+        /// <summary>
+        /// The module definition, for example "Calendar" or "CalendarEventDetails".
+        /// </summary>
         public string ModuleDefinition { get; set; }
         public VisibilityState Visibility { get; set; }
     }
 
     public class ModuleController
     {
-        /// <summary>The module of the site file on that tab, or null.</summary>
+        /// <summary>
+        /// The module of the site file on that tab, or null.
+        /// </summary>
         public ModuleInfo GetModule(int moduleId, int tabId)
         {
             var ps = PortalSettings.Current;
+
+            // Find the module by its id among the modules of the tab.
             var node = ps.Data.Elements("tab").Where(t => (int)t.Attribute("id") == tabId).Elements("module").FirstOrDefault(m => (int)m.Attribute("id") == moduleId);
-            return node == null ? null : new ModuleInfo
+            if (node == null)
             {
-                ModuleID = moduleId, TabID = tabId, PortalID = ps.PortalId,
+                return null;
+            }
+
+            // The title and definition come from the module's attributes.
+            return new ModuleInfo
+            {
+                ModuleID = moduleId,
+                TabID = tabId,
+                PortalID = ps.PortalId,
                 ModuleTitle = (string)node.Attribute("title"),
                 ModuleDefinition = (string)node.Attribute("definition")
             };
@@ -183,19 +256,104 @@ namespace DotNetNuke.Entities.Modules
     {
         private int nextActionId;
         public ModuleInfo ModuleConfiguration { get; set; }
-        public int ModuleId => ModuleConfiguration.ModuleID;
-        public int TabId => ModuleConfiguration.TabID;
-        public int PortalId => ModuleConfiguration.PortalID;
-        public PortalSettings PortalSettings => PortalSettings.Current;
-        public UserInfo UserInfo => HttpContext.Current.Items["UserInfo"] as UserInfo ?? (UserInfo)(HttpContext.Current.Items["UserInfo"] = UserInfo.Current);
-        public int UserId => UserInfo.UserID;
-        /// <summary>Administrators and super users may edit every module.</summary>
-        public bool IsEditable => UserInfo.IsSuperUser || UserInfo.IsInRole(PortalSettings.AdministratorRoleName);
-        public string ControlPath => TemplateSourceDirectory + "/";
-        public string LocalResourceFile => ControlPath + "App_LocalResources/" + Path.GetFileName(AppRelativeVirtualPath);
-        /// <summary>The container the host placed the module in.</summary>
-        public Control ContainerControl => Parent;
-        public int GetNextActionID() => ++nextActionId;
+
+        public int ModuleId
+        {
+            get
+            {
+                return ModuleConfiguration.ModuleID;
+            }
+        }
+
+        public int TabId
+        {
+            get
+            {
+                return ModuleConfiguration.TabID;
+            }
+        }
+
+        public int PortalId
+        {
+            get
+            {
+                return ModuleConfiguration.PortalID;
+            }
+        }
+
+        public PortalSettings PortalSettings
+        {
+            get
+            {
+                return PortalSettings.Current;
+            }
+        }
+
+        public UserInfo UserInfo
+        {
+            get
+            {
+                // The user is looked up once per request and kept in the request items.
+                var user = HttpContext.Current.Items["UserInfo"] as UserInfo;
+                if (user == null)
+                {
+                    user = UserInfo.Current;
+                    HttpContext.Current.Items["UserInfo"] = user;
+                }
+                return user;
+            }
+        }
+
+        public int UserId
+        {
+            get
+            {
+                return UserInfo.UserID;
+            }
+        }
+
+        /// <summary>
+        /// Administrators and super users may edit every module.
+        /// </summary>
+        public bool IsEditable
+        {
+            get
+            {
+                return UserInfo.IsSuperUser || UserInfo.IsInRole(PortalSettings.AdministratorRoleName);
+            }
+        }
+
+        public string ControlPath
+        {
+            get
+            {
+                return TemplateSourceDirectory + "/";
+            }
+        }
+
+        public string LocalResourceFile
+        {
+            get
+            {
+                return ControlPath + "App_LocalResources/" + Path.GetFileName(AppRelativeVirtualPath);
+            }
+        }
+
+        /// <summary>
+        /// The container the host placed the module in.
+        /// </summary>
+        public Control ContainerControl
+        {
+            get
+            {
+                return Parent;
+            }
+        }
+
+        public int GetNextActionID()
+        {
+            return ++nextActionId;
+        }
     }
 }
 
@@ -205,8 +363,12 @@ namespace DotNetNuke.Entities.Modules.Actions
 
     public class ModuleAction
     {
-        public int ID; public string Title; public string Url; public ModuleActionType ActionType;
-        public DotNetNuke.Security.SecurityAccessLevel Secure; public bool Visible;
+        public int ID;
+        public string Title;
+        public string Url;
+        public ModuleActionType ActionType;
+        public DotNetNuke.Security.SecurityAccessLevel Secure;
+        public bool Visible;
     }
 
     public class ModuleActionCollection : List<ModuleAction>
@@ -214,7 +376,15 @@ namespace DotNetNuke.Entities.Modules.Actions
         public ModuleAction Add(int id, string title, ModuleActionType actionType, string actionParameter, string icon, string url,
             bool useActionEvent, SecurityAccessLevel secure, bool visible, bool newWindow)
         {
-            var action = new ModuleAction { ID = id, Title = title, ActionType = actionType, Url = url, Secure = secure, Visible = visible };
+            var action = new ModuleAction
+            {
+                ID = id,
+                Title = title,
+                ActionType = actionType,
+                Url = url,
+                Secure = secure,
+                Visible = visible
+            };
             Add(action);
             return action;
         }
@@ -229,13 +399,23 @@ namespace DotNetNuke.Security
     {
         public enum FilterFlag { NoScripting }
 
-        /// <summary>Removes script and style blocks, event-handler attributes and javascript: URLs.</summary>
+        /// <summary>
+        /// Removes script and style blocks, event-handler attributes and javascript: URLs.
+        /// </summary>
         public string InputFilter(string userInput, FilterFlag filterType)
         {
-            if (string.IsNullOrEmpty(userInput)) return userInput;
+            if (string.IsNullOrEmpty(userInput))
+            {
+                return userInput;
+            }
+
+            // Remove whole script, style, object, embed and iframe blocks with their content.
             var s = Regex.Replace(userInput, @"<(script|style|object|embed|iframe)\b[^>]*>.*?</\1\s*>", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            // Remove the remaining single or self-closing tags of those kinds.
             s = Regex.Replace(s, @"<(script|object|embed|iframe)\b[^>]*/?>", "", RegexOptions.IgnoreCase);
+            // Remove event-handler attributes such as onclick.
             s = Regex.Replace(s, @"\son\w+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", "", RegexOptions.IgnoreCase);
+            // Remove javascript: and vbscript: URL schemes.
             return Regex.Replace(s, @"(javascript|vbscript)\s*:", "", RegexOptions.IgnoreCase);
         }
     }
@@ -246,12 +426,21 @@ namespace DotNetNuke.Services.Url.FriendlyUrl
     public class FriendlyUrlProvider
     {
         private static readonly FriendlyUrlProvider instance = new FriendlyUrlProvider();
-        public static FriendlyUrlProvider Instance() => instance;
 
-        /// <summary>An application-rooted URL for "~/Default.aspx?..." paths; other paths are query parts of the tab's page.</summary>
+        public static FriendlyUrlProvider Instance()
+        {
+            return instance;
+        }
+
+        /// <summary>
+        /// An application-rooted URL for "~/Default.aspx?..." paths; other paths are query parts of the tab's page.
+        /// </summary>
         public string FriendlyUrl(TabInfo tab, string path)
         {
-            if (path.StartsWith("~/")) return DotNetNuke.Common.Globals.ApplicationPath + "/" + path.Substring(2).Replace("?&", "?");
+            if (path.StartsWith("~/"))
+            {
+                return DotNetNuke.Common.Globals.ApplicationPath + "/" + path.Substring(2).Replace("?&", "?");
+            }
             return DotNetNuke.Common.Globals.NavigateURL(tab.TabID, "") + path;
         }
     }
@@ -261,37 +450,61 @@ namespace DotNetNuke.Services.Localization
 {
     public class Locale
     {
-        public string Code { get; set; }
     }
 
     public class LocaleController
     {
-        public Dictionary<string, Locale> GetLocales(int portalID) =>
-            PortalSettings.Current.Data.Elements("locale").Select(l => (string)l.Attribute("code")).ToDictionary(c => c, c => new Locale { Code = c });
+        public Dictionary<string, Locale> GetLocales(int portalID)
+        {
+            return PortalSettings.Current.Data.Elements("locale").Select(l => (string)l.Attribute("code")).ToDictionary(c => c, c => new Locale());
+        }
     }
 
     public static class Localization
     {
-        /// <summary>The value of a key in a .resx file ("Key" means "Key.Text"); null when the file or key is missing.</summary>
+        /// <summary>
+        /// The value of a key in a .resx file ("Key" means "Key.Text"); null when the file or key is missing.
+        /// </summary>
         public static string GetString(string key, string resourceFileRoot)
         {
-            if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(resourceFileRoot)) return null;
+            if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(resourceFileRoot))
+            {
+                return null;
+            }
+
+            // A key without a dot names the "Text" entry, and the file name may leave out ".resx".
             var name = key.Contains(".") ? key : key + ".Text";
             var file = resourceFileRoot.EndsWith(".resx") ? resourceFileRoot : resourceFileRoot + ".resx";
             var path = HttpContext.Current.Server.MapPath(file);
+
+            // The values of each file are cached until the file changes; a missing file gives no values.
             var values = HttpRuntime.Cache.Get("resx:" + path) as Dictionary<string, string>;
             if (values == null)
             {
-                values = File.Exists(path)
-                    ? XDocument.Load(path).Root.Elements("data").ToDictionary(d => (string)d.Attribute("name"), d => (string)d.Element("value"))
-                    : new Dictionary<string, string>();
+                if (File.Exists(path))
+                {
+                    values = XDocument.Load(path).Root.Elements("data").ToDictionary(d => (string)d.Attribute("name"), d => (string)d.Element("value"));
+                }
+                else
+                {
+                    values = new Dictionary<string, string>();
+                }
                 HttpRuntime.Cache.Insert("resx:" + path, values, File.Exists(path) ? new CacheDependency(path) : null);
             }
+
+            // Look the key up; a missing key gives null.
             string value;
-            return values.TryGetValue(name, out value) ? value : null;
+            if (values.TryGetValue(name, out value))
+            {
+                return value;
+            }
+            return null;
         }
 
-        public static CultureInfo GetPageLocale(PortalSettings portalSettings) => Thread.CurrentThread.CurrentCulture;
+        public static CultureInfo GetPageLocale(PortalSettings portalSettings)
+        {
+            return Thread.CurrentThread.CurrentCulture;
+        }
     }
 }
 
@@ -299,7 +512,9 @@ namespace DotNetNuke.Services.Exceptions
 {
     public static class Exceptions
     {
-        /// <summary>Logs the error and shows a short notice in place of the module.</summary>
+        /// <summary>
+        /// Logs the error and shows a short notice in place of the module.
+        /// </summary>
         public static void ProcessModuleLoadException(Control ctrl, Exception exc)
         {
             Console.Error.WriteLine(exc);
