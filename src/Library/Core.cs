@@ -135,12 +135,7 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
                 parameters.Add("cats=" + HttpUtility.UrlEncode(string.Join(",", categories)));
             }
 
-            // With friendly URLs the tab's friendly address is built, otherwise the plain one.
-            if (_UseFriendlyUrls)
-            {
-                return FriendlyUrlProvider.Instance().FriendlyUrl(new TabController().GetTab(linkTabId, PortalId, false), "~/Default.aspx?tabid=" + linkTabId + "&" + string.Join("&", parameters));
-            }
-            return Globals.NavigateURL(linkTabId, "", parameters.ToArray());
+            return LanraVexNewsLinkManager.TabUrl(PortalId, linkTabId, _UseFriendlyUrls, parameters.ToArray());
         }
     }
 
@@ -292,8 +287,15 @@ namespace EvriRen.Modules.LanraVexNews.Library.Core
                 (itemTypeKey ?? "").Replace("&", ""),
                 socialQuery
             }.Where(p => !string.IsNullOrEmpty(p)).ToArray();
+            return TabUrl(portalId, tabId, useFriendlyUrls, parameters);
+        }
 
-            // With friendly URLs the tab's friendly address is built, otherwise the plain one.
+        /// <summary>
+        /// The page of a tab with the given query parameters: the tab's friendly address when
+        /// friendly URLs are on, otherwise the plain one.
+        /// </summary>
+        internal static string TabUrl(int portalId, int tabId, bool useFriendlyUrls, string[] parameters)
+        {
             if (useFriendlyUrls)
             {
                 return FriendlyUrlProvider.Instance().FriendlyUrl(new TabController().GetTab(tabId, portalId, false), "~/Default.aspx?tabid=" + tabId + "&" + string.Join("&", parameters));
