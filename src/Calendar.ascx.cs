@@ -182,7 +182,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                         // example, with a limit of 3 and five matches, the three earliest (lowest
                         // id on a tie) are rendered and the other two are left out of the cell and
                         // its category classes.
-                        var sortedArticles = articleList.OrderBy(DateKeySelector3).ThenBy(ArticleIdKeySelector3).Take(GetCalendarSettings().NumOfItemsInCell);
+                        var sortedArticles = articleList.OrderBy(DateKeySelector3).ThenBy(ArticleIdKeySelector3).Take(GetCalendarSettings().NumOfItemsInCell).ToList();
                         foreach (var calendarArticle in sortedArticles)
                         {
                             if (calendarArticle.EventArticle)

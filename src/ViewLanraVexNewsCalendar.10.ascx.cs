@@ -186,12 +186,12 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
             public bool IsWithinSqlDateRange()
             {
-                // Comparing against SqlDateTime turns a DateTime outside the SQL range into False;
-                // the start is checked only when the end passed.
-                SqlBoolean result = (SqlDateTime.MaxValue >= GetEnd());
+                // Comparing against the DateTime values of the SqlDateTime bounds turns a DateTime
+                // outside the SQL range into False; the start is checked only when the end passed.
+                SqlBoolean result = (SqlDateTime.MaxValue.Value >= GetEnd());
                 if (result != SqlBoolean.False)
                 {
-                    result = result & (SqlDateTime.MinValue <= GetStart());
+                    result = result & (SqlDateTime.MinValue.Value <= GetStart());
                 }
 
                 // A null SqlBoolean compares as not true, so only a definite True yields true.

@@ -67,10 +67,10 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                 DateTime dtBegin = nDateRange.GetStart();
                 // Moves the start to about one day before the current day, then back
                 // PastEventsLimitDays more, for example 10 days in with a limit of 7 gives the
-                // 2nd. This uses DateTime.Now, not the portal time zone used elsewhere, and the
-                // conversion rounds to whole days.
+                // 2nd. Now is the portal's current time, like the range, and the conversion
+                // rounds to whole days.
                 CalendarDateRange nDateRange2 = new CalendarDateRange(
-                    dtBegin.AddDays(Convert.ToInt32((DateTime.Now - nDateRange.GetStart()).TotalDays) - 1).AddDays(-GetCalendarSettings().PastEventsLimitDays),
+                    dtBegin.AddDays(Convert.ToInt32((TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, PortalSettings.TimeZone) - nDateRange.GetStart()).TotalDays) - 1).AddDays(-GetCalendarSettings().PastEventsLimitDays),
                     nDateRange.GetEnd());
 
                 nDateRange.ConvertToUtc(PortalSettings);

@@ -308,7 +308,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                         // with a limit of 7, the range starts about 8 days before
                                         // today and runs to the grid end.
                                         DateTime fromUtcToPortal = dr.GetStart();
-                                        TimeSpan tsTotalDays = DateTime.Now - dr.GetStart();
+                                        TimeSpan tsTotalDays = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, PortalSettings.TimeZone) - dr.GetStart();
                                         DateTime newCalendarDate = fromUtcToPortal.AddDays(Convert.ToInt32(tsTotalDays.TotalDays) - 1);
 
                                         CalendarDateRange drTimeLapsedPastdays = new CalendarDateRange(newCalendarDate.AddDays(-GetCalendarSettings().PastEventsLimitDays), dr.GetEnd());
@@ -399,7 +399,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
                                                         // month.
                                                         if (dt.Year < DateTime.UtcNow.Year || dt.Year == DateTime.UtcNow.Year && dt.Month <= DateTime.UtcNow.Month)
                                                         {
-                                                            TimeSpan tsTotalDays = DateTime.Now - dr.GetStart();
+                                                            TimeSpan tsTotalDays = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, PortalSettings.TimeZone) - dr.GetStart();
                                                             DateTime newCalendarDate = dr.GetStart().AddDays(Convert.ToInt32(tsTotalDays.TotalDays) - 1);
 
                                                             CalendarDateRange drTimeLapsedPastdays = new CalendarDateRange(newCalendarDate.AddDays(-GetCalendarSettings().PastEventsLimitDays), dr.GetEnd());

@@ -197,11 +197,11 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
                         var isFirsItem = true;
 
-                        // Deferred query: Take is not materialised here, so each later Where over
-                        // sortedList sorts and truncates again. With NumOfItemsInCell = 3 and five
-                        // candidates, only the first three by date then id are rendered and
-                        // classified.
-                        var sortedList = articleListInDay.OrderBy(DateKeySelector7).ThenBy(ArticleIdKeySelector7).Take(GetCalendarSettings().NumOfItemsInCell);
+                        // The cut list is materialised once, so the later Where calls see the
+                        // rendered items whatever is added to articleListInDay. With
+                        // NumOfItemsInCell = 3 and five candidates, only the first three by date
+                        // then id are rendered and classified.
+                        var sortedList = articleListInDay.OrderBy(DateKeySelector7).ThenBy(ArticleIdKeySelector7).Take(GetCalendarSettings().NumOfItemsInCell).ToList();
 
                         foreach (CalendarArticle item in sortedList)
                         {

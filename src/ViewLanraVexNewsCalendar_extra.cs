@@ -174,7 +174,7 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
             if (!string.IsNullOrEmpty(cssclass))
             {
-                cssclass = " alert-message block-message " + cssclass + " ";
+                cssclass = " " + cssclass;
             }
 
             string rewriteurl = GetArticleUrl(article.UserID.ToString(), moreLink, article.ArticleID.ToString(), null, article.TitleLink, article.LinkTabId, article.LinkModuleId, article.DetailType, article.DetailTypeData, GetIsAdvancedIconsShown() ? article.Categories : null);
@@ -196,11 +196,11 @@ namespace EvriRen.Modules.LanraVexNews.Calendar
 
             if (string.IsNullOrEmpty(rewriteurl) || rewriteurl == "#")
             {
-                return "<div class=\"" + cssclass + "\">" + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + jsdetail.ToString() + "</div>";
+                return "<div class=\"alert-message block-message" + cssclass + "\">" + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + jsdetail.ToString() + "</div>";
             }
             else
             {
-                return "<div class=\"" + cssclass + "\"><div class=\"articleTitle " + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + "</a></div>" + jsdetail.ToString() + "</div>";
+                return "<div class=\"alert-message block-message" + cssclass + "\"><div class=\"articleTitle " + GetCategoryCssClass2().GetCategoryCssClass(article.CssCategoryClasses) + "\"><a href=\"" + rewriteurl + "\" target=\"" + article.DetailTarget + "\">" + (GetShowSharingIcons() ? StringHelpers.StringCut(article.Title, titleLength) : article.Title) + "</a></div>" + jsdetail.ToString() + "</div>";
             }
         }
     }

@@ -13,10 +13,12 @@ namespace CalendarTests
     {
         // A month two months ahead, so that no past-events rule touches it.
         public static readonly DateTime Month = new DateTime(Today.Year, Today.Month, 1).AddMonths(2);
+        // A month two months back, whose records are all published.
+        public static readonly DateTime Past = Month.AddMonths(-4);
 
         // Tab n holds module 90 + n: 10 plain, 11 tooltip, 12 tooltip templates, 13 advanced, 14 advanced tooltip,
         // 15 plain with the month picker, 16 tooltip with PastEventsLimit current, 17 plain with 3 past days,
-        // 18 plain with PastEventsLimit current.
+        // 18 plain with PastEventsLimit current, 19 advanced and 20 advanced tooltip with two items a cell and events by publish date.
         private static string Cal(int mid, string attrs, string inner = "") =>
             $@"<calendar module=""{mid}"" portal=""0"" ShowCalendarArchive=""true"" ShowEventsInCalendar=""true"" ShowArticlesInCalendar=""true"" DetailsModule=""90--901"" FirstDayOfTheWeek=""Monday"" {attrs}>{inner}</calendar>";
 
@@ -24,7 +26,7 @@ namespace CalendarTests
             $@"<article id=""{id}"" portal=""0"" author=""1"" published=""{D(Today.AddDays(-30))}"" title=""{title}"" categories=""{cat}"" linkTab=""90"" linkModule=""901""><event start=""{D(start)}"" end=""{D(end)}"" /></article>";
 
         public GridSite() : base(
-            Portal(string.Concat(Enumerable.Range(10, 9).Select(t => $@"<tab id=""{t}"" name=""GridTests""><module id=""{t + 90}"" title=""M{t + 90}"" definition=""Calendar"" /></tab>"))),
+            Portal(string.Concat(Enumerable.Range(10, 11).Select(t => $@"<tab id=""{t}"" name=""GridTests""><module id=""{t + 90}"" title=""M{t + 90}"" definition=""Calendar"" /></tab>"))),
             News($@"
   {Cal(100, @"CalendarType=""1""")}
   {Cal(101, @"CalendarType=""1"" IsTooltipEnabled=""true""")}
@@ -35,6 +37,11 @@ namespace CalendarTests
   {Cal(106, @"CalendarType=""1"" IsTooltipEnabled=""true"" PastEventsLimit=""current""")}
   {Cal(107, @"CalendarType=""1"" PastEventsLimit=""days"" PastEventsLimitDays=""3""")}
   {Cal(108, @"CalendarType=""1"" PastEventsLimit=""current""")}
+  {Cal(109, @"CalendarType=""2"" NumOfItemsInCell=""2"" ShowEventsBypublishDate=""true""")}
+  {Cal(110, @"CalendarType=""2"" IsTooltipEnabled=""true"" NumOfItemsInCell=""2"" ShowEventsBypublishDate=""true""")}
+  <article id=""11"" portal=""0"" author=""1"" published=""{D(Past.AddDays(14).AddHours(7))}"" title=""Gala"" categories=""2""><event start=""{D(Past.AddDays(2).AddHours(10))}"" end=""{D(Past.AddDays(2).AddHours(11))}"" /></article>
+  <article id=""12"" portal=""0"" author=""1"" published=""{D(Past.AddDays(14).AddHours(10))}"" title=""Notice"" categories=""1"" />
+  <article id=""13"" portal=""0"" author=""1"" published=""{D(Past.AddDays(14).AddHours(12))}"" title=""Epilogue"" categories=""2"" />
   <article id=""1"" portal=""0"" author=""1"" published=""{D(Today.AddDays(-1))}"" title=""Match"" categories=""1"" linkTab=""90"" linkModule=""901"">
     <event start=""{D(Month.AddDays(4).AddHours(10))}"" end=""{D(Month.AddDays(4).AddHours(12))}"" />
   </article>
@@ -122,6 +129,22 @@ namespace CalendarTests
             Assert.Equal(new[] { "diCalendarDay", "diCalendarEvent" }, Css(cell).Take(2));
             Assert.Contains("culture", cell.Css);
             Assert.DoesNotContain("sport", cell.Css);
+            Assert.Equal("", site.Log);
+        }
+
+        [Fact]
+        public async Task AdvancedGridsClassACutCellByTheItemsItShows()
+        {
+            // An event published that day, first by its start date, and two articles: the limit of two leaves the last out.
+            var day = GridSite.Past.AddDays(14);
+            foreach (var tab in new[] { 19, 20 })
+            {
+                var cell = Cell(await site.Get($"Default.aspx?tabid={tab}&{Q(GridSite.Past)}"), day);
+                Assert.Contains("Gala", cell.Html);
+                Assert.Contains("Notice", cell.Html);
+                Assert.DoesNotContain("Epilogue", cell.Html);
+                Assert.Contains("sport", cell.Css);
+            }
             Assert.Equal("", site.Log);
         }
 
